@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace TorvaRo.Views;
+
+public partial class ConnectView : UserControl
+{
+}
