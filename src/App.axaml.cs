@@ -168,7 +168,7 @@ public class App : Application
                 // anyway.
                 if (_exiting || _osExiting) return;
                 args.Cancel = true;
-                window.Hide();
+                if (settings.MinimizeToTray) window.Hide(); else ExitApp(desktop, vpn, tray);
             };
 
             // Видимость окна (скрыто / свёрнуто) передаётся в ConnectViewModel;
@@ -188,7 +188,9 @@ public class App : Application
             // After the window is shown, auto-connect runs only when preview mode is off, the
             // setting is on, a token exists, the engine is neither running nor connecting, and a
             // node is selected; its task is discarded, so startup does not wait for it.
-            window.Show();
+            // Старт из автозапуска (--autostart) с «старт в трее»: окно остаётся спрятанным (lifetime его покажет — прячем следом).
+            if (settings.StartMinimized && desktop.Args?.Contains("--autostart") == true) Dispatcher.UIThread.Post(window.Hide);
+            else window.Show();
 
             // Автоподключение — только если оно включено в настройках И приложение авторизовано:
             // иначе на экране логина VPN молча поднялся бы от токена, оставшегося от прошлого выхода.

@@ -7,11 +7,17 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using TorvaRo.Services;
 using TorvaRo.Utils;
+using TorvaRo.ViewModels;
 
 namespace TorvaRo.Views;
 
@@ -20,6 +26,40 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
+        // The rows built in code become the lists' item templates.
+        var services = new TemplateServices(this);
+        HoursList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.Build_5(services));
+        JournalList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.Build_6(services));
+        PingMethodsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildPingMethodItem());
+        BypassAppsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBypassAppItem());
+        BypassSitesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.Build_9(services));
+    }
+
+    private SettingsViewModel? Vm => DataContext as SettingsViewModel;
+
+    private void OnSystem(object? sender, RoutedEventArgs e) => Vm?.SetThemeMode("auto");
+    private void OnLight(object? sender, RoutedEventArgs e) => Vm?.SetThemeMode("light");
+    private void OnDark(object? sender, RoutedEventArgs e) => Vm?.SetThemeMode("dark");
+    private void OnAccent(object? sender, RoutedEventArgs e) => Vm?.SelectPaletteCommand.Execute(Palettes.DefaultId);
+    private void OnStartup(object? sender, RoutedEventArgs e) => Vm?.ToggleAutostart();
+    private void OnMinimized(object? sender, RoutedEventArgs e) => Vm?.ToggleStartMinimized();
+    private void OnMinimizeToTray(object? sender, RoutedEventArgs e) => Vm?.ToggleMinimizeToTray();
+    private void OnLogAutoRotate(object? sender, RoutedEventArgs e) => Vm?.ToggleLogAutoRotate();
+    private void OnLimitMb(object? sender, RoutedEventArgs e) => Vm?.NextLogLimit();
+    private void OnIntervalH(object? sender, RoutedEventArgs e) => Vm?.NextLogInterval();
+    private void OnSetup(object? sender, RoutedEventArgs e) => Vm?.RequestSetup();
+    private void OnOpenLog(object? sender, RoutedEventArgs e) => Vm?.OpenLogFolder();
+    private void OnOpenDebug(object? sender, RoutedEventArgs e) => Vm?.OpenDebug();
+
+    // A binding made in code has no XAML namespaces: "$parent[ItemsControl]" needs its type named.
+    private static Type ItemsControlType(string? ns, string name) => typeof(ItemsControl);
+
+    // What the code-built rows' markup extensions ask for: the parents to look resources up in
+    // (this view, then the application, which holds the icons).
+    private sealed class TemplateServices(SettingsView view) : IServiceProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public IEnumerable<object> Parents => Application.Current is { } app ? [view, app] : [view];
+        public object? GetService(Type serviceType) => serviceType == typeof(IAvaloniaXamlIlParentStackProvider) ? this : null;
     }
 
     // Row of the ping method list: radio ring with a selection dot and the method's label.
@@ -33,7 +73,7 @@ public partial class SettingsView : UserControl
         // The row's DataContext is the item, so the command comes from the DataContext of the
         // nearest ancestor ItemsControl, and the empty-path binding below passes the item itself
         // as parameter.
-        button.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.SelectPingMethodCommand"));
+        button.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.SelectPingMethodCommand") { TypeResolver = ItemsControlType });
         button.Bind(Button.CommandParameterProperty, new Binding());
 
         var ring = new Ellipse
@@ -127,7 +167,7 @@ public partial class SettingsView : UserControl
         // with an ellipsis rather than pushing the button out.
         Grid.SetColumn(removeButton, 1);
         removeButton.Classes.Add("bare");
-        removeButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.RemoveBypassAppCommand"));
+        removeButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.RemoveBypassAppCommand") { TypeResolver = ItemsControlType });
         removeButton.Bind(Button.CommandParameterProperty, new Binding());
         removeButton.Content = iconHost;
 

@@ -26,7 +26,7 @@ namespace TorvaRo.Views {
     /// </summary>
     public partial class SettingsView : Avalonia.Controls.UserControl {
         
-        private partial class XamlClosure_11 {
+        private partial class CodeRows {
             
             public static object Build_5(IServiceProvider param) {
                 var bar = new Border();

@@ -22,9 +22,9 @@ namespace TorvaRo.Views {
     public partial class SettingsView : global::Avalonia.Controls.UserControl {
         
         /// <summary>
-        /// XamlClosure_11
+        /// CodeRows
         /// </summary>
-        private partial class XamlClosure_11 {
+        private partial class CodeRows {
             
             public static object Build_9(global::System.IServiceProvider serviceProvider) {
                 var root = new StackPanel();

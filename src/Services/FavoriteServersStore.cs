@@ -1,0 +1,28 @@
+/*
+ * Ids of the nodes marked as favourite, kept as a JSON list in favorites.json in the app's data
+ * folder.
+ */
+using System.Collections.Generic;
+using System.Text.Json;
+
+namespace TorvaRo.Services;
+
+public sealed class FavoriteServersStore
+{
+    private static string FilePath => SecretFile.PathFor("favorites.json");
+    private readonly HashSet<string> _ids;
+
+    public FavoriteServersStore()
+    {
+        try { _ids = SecretFile.Read(FilePath) is { } json ? JsonSerializer.Deserialize<HashSet<string>>(json) ?? new() : new(); }
+        catch { _ids = new(); }
+    }
+
+    public bool IsFavorite(string id) => _ids.Contains(id);
+
+    public void Toggle(string id)
+    {
+        if (!_ids.Remove(id)) _ids.Add(id);
+        SecretFile.Write(FilePath, JsonSerializer.Serialize(_ids));
+    }
+}

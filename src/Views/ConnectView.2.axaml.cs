@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace TorvaRo.Views;
-
-public partial class ConnectView : UserControl
-{
-}
