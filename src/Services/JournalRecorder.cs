@@ -15,7 +15,7 @@ public sealed class JournalRecorder
 {
     private static readonly object Gate = new();
     private static readonly TimeSpan Keep = TimeSpan.FromDays(7);
-    private static string FilePath => SecretFile.PathFor("journal.jsonl");
+    public static string FilePath => SecretFile.PathFor("journal.jsonl");
 
     private readonly VpnEngine _vpn;
     private readonly SubscriptionRepository _subRepo;

@@ -14,7 +14,7 @@ namespace TorvaRo.Services;
 public sealed class Loc
 {
     public static string[] Codes { get; } = ["ru", "en", "zh"];
-    public static string[] Titles { get; } = ["RU", "EN", "中文"];
+    public static string[] Titles { get; } = ["RU", "EN", "ZH"];
     public static Loc Instance { get; } = new();
 
     private static string FilePath => SecretFile.PathFor("lang");

@@ -10,7 +10,7 @@ namespace TorvaRo.Services;
 public static class SecretFile
 {
     public static string PathFor(string name) =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorvaRo", name);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TorvaRo", name);
 
     public static string? Read(string path) => File.Exists(path) ? File.ReadAllText(path) : null;
 

@@ -186,7 +186,7 @@ public sealed partial class PlansViewModel : ObservableObject
     }
 }
 
-/// Строка устройства (шаблон — PlansView XamlClosure_9.Build_1).
+/// Строка устройства (шаблон — PlansView RowTemplates.Build_1).
 public sealed partial class DeviceRow(DeviceInfo info) : ObservableObject
 {
     public string Hwid { get; } = info.Hwid;

@@ -193,7 +193,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// whose hourly chart stands right under the row.</summary>
     public void OpenDebug()
     {
-        var journal = SecretFile.PathFor("journal.jsonl");
+        var journal = JournalRecorder.FilePath;
         OpenInOs(File.Exists(journal) ? journal : Path.GetDirectoryName(journal)!);
     }
 

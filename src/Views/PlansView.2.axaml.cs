@@ -19,7 +19,7 @@ namespace TorvaRo.Views;
 
 public partial class PlansView : UserControl
 {
-    private partial class XamlClosure_9
+    private partial class RowTemplates
     {
         public static object Build_2(IServiceProvider serviceProvider)
         {

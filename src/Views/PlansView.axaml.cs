@@ -23,9 +23,10 @@ public partial class PlansView : UserControl
         // Loads the markup; without this call the control shows nothing.
         // Named controls stay unset until this loads the markup.
         InitializeComponent();
-        // Строка устройства — полная форма из XamlClosure_9.Build_1 (меню переименовать/удалить).
+        // Строка устройства — полная форма из RowTemplates.Build_1 (меню переименовать/удалить);
+        // класс переименован из XamlClosure_9: компилятор XAML создаёт в PlansView вложенный тип с тем же именем.
         var provider = new RootScope(NameScope.GetNameScope(this));
-        DevicesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_9.Build_1(provider));
+        DevicesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)RowTemplates.Build_1(provider));
     }
 
     /// Отдаёт Build_1 область имён этого представления, чтобы #PlansRoot находился.

@@ -16,7 +16,7 @@ namespace TorvaRo.Views {
         /// <summary>
         /// Builds one device row of the plans list.
         /// </summary>
-        private partial class XamlClosure_9
+        private partial class RowTemplates
         {
             public static object Build_1(global::System.IServiceProvider serviceProvider)
             {

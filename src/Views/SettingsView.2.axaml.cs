@@ -2,7 +2,9 @@
  * Builds in code the row visuals for two lists on the settings view: ping methods and bypassed
  * apps. Each row takes its list item as DataContext. Its buttons reach the list owner's view model
  * through a $parent[ItemsControl] binding and pass the item as the command parameter. Label sizes
- * go through ApplyScaledFontSize, which takes whatever FsExtension yields.
+ * go through ApplyScaledFontSize, which takes whatever FsExtension yields. The constructor joins
+ * all code-built rows (also CodeRows' hour bar, journal event and bypassed site) to their lists,
+ * and the click handlers of SettingsView.axaml each call the view model.
  */
 using Avalonia;
 using Avalonia.Controls;

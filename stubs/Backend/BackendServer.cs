@@ -94,9 +94,9 @@ public static class BackendServer
                     {
                         if (account.Devices.Count >= account.DeviceLimit)
                             return Error("Достигнут лимит устройств — удалите одно из них в разделе «Устройства»", 403);
-                        account.Devices.Add(known = new Device { Hwid = hwid });
+                        account.Devices.Add(known = new Device
+                            { Hwid = hwid, Name = string.IsNullOrWhiteSpace(device) ? "Компьютер" : device.Trim() });
                     }
-                    known.Name = string.IsNullOrWhiteSpace(device) ? "Компьютер" : device.Trim();
                     known.LastSeen = DateTime.UtcNow;
                 }
                 bool paid = account.PaidUntil > DateTime.UtcNow;

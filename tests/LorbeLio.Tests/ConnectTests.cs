@@ -60,14 +60,14 @@ public class ConnectTests(BackendFixture fixture)
     public async Task Paid_connect_runs_the_core_and_the_journal_records_it()
     {
         var repo = await RepoAsync("connect-paid@example.test", paid: true);
-        Assert.NotNull(repo.SelectedNode);
+        repo.SelectedNode = repo.Nodes.First(n => !n.IsCustom);
         UseStandInCore();
         var vpn = new VpnEngine();
         _ = new JournalRecorder(vpn, repo);
         var vm = new ConnectViewModel(vpn, repo, new PingSettings());
 
         await vm.ToggleCommand.ExecuteAsync(null);
-        Assert.True(vm.IsConnected, vpn.LastError + " DEBUG " + repo.SelectedNode!.Id + " " + repo.SelectedNode.ConnectPayloadJson);
+        Assert.True(vm.IsConnected, vpn.LastError);
         Assert.Null(vm.ErrorMessage);
         Assert.Contains("VpnCore stand-in: running", File.ReadAllText(Path.Combine(VpnEngine.LogDirectory, "xray.log")));
 

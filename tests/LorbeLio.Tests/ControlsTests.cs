@@ -86,7 +86,7 @@ public class ControlsTests
         };
         var window = Show(list);
         int[] Shown() => list.GetRealizedContainers().Where(c => c.IsVisible).Select(list.IndexFromContainer).ToArray();
-        Assert.Equal(Enumerable.Range(0, 8), Shown());
+        Assert.Equal(Enumerable.Range(0, 10), Shown());
         Rectangle Sep(int i) => list.ContainerFromIndex(i)!.GetVisualDescendants().OfType<Rectangle>().Single();
         Assert.False(Sep(0).IsVisible);
         Assert.True(Sep(1).IsVisible);
@@ -94,11 +94,15 @@ public class ControlsTests
         var pager = list.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("pagerBtn")).ToArray();
         Assert.Equal(2, pager.Length);
         Click(window, pager[1]);
-        Click(window, pager[1]);
-        Assert.Equal(Enumerable.Range(16, 4), Shown());
-        Assert.False(Sep(16).IsVisible);
-        Assert.True(Sep(17).IsVisible);
+        Assert.Equal(Enumerable.Range(10, 10), Shown());
+        Assert.False(Sep(10).IsVisible);
+        Assert.True(Sep(11).IsVisible);
         Assert.True(Sep(0).IsVisible);
+
+        // A short height takes fewer rows per page.
+        list.Height = 120;
+        Dispatcher.UIThread.RunJobs();
+        Assert.InRange(Shown().Length, 1, 4);
 
         // Rows chosen by type through DataTemplates.
         var typed = new PagedItems { ItemsSource = new object[] { "a", 7 } };

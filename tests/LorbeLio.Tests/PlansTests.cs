@@ -134,7 +134,7 @@ public class PlansTests(BackendFixture backend)
     }
 
     [AvaloniaFact]
-    public async Task PlansView_DeviceRowMenu_BroadcastCards()
+    public async Task Views_DeviceRowMenu_BroadcastCards_ServersLoads()
     {
         var (api, _) = await backend.SignInAsync("view@example.org");
         backend.MakePaid("view@example.org");
@@ -153,7 +153,16 @@ public class PlansTests(BackendFixture backend)
 
         vm.SectionIndex = 2;
         Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
         Assert.Equal(vm.Broadcasts.Count, window.GetVisualDescendants().OfType<BroadcastCardView>().Count());
+
+        var custom = new CustomNodeStore();
+        window.Content = new ServersView { DataContext = Servers(Repo(api, custom), custom) };
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(window.GetVisualDescendants().OfType<TorvaRo.Controls.SegmentedControl>());
         window.Close();
+
+        var qr = new QrDialog("QR", vm.Referral!.Link);   // QRCoder → PNG → Bitmap
+        Assert.True(((Image)((StackPanel)qr.Content!).Children[1]).Source!.Size.Width > 0);
     }
 }

@@ -99,7 +99,7 @@ public class SettingsTests(BackendFixture fixture)
         Assert.Contains("ru", vpn.BypassSites);                     // the onboarding's promise by default
         Assert.Contains(vm.BypassSites, s => s.Shown == "рф");
 
-        var window = new Window { Content = new SettingsView { DataContext = vm }, FontFamily = Avalonia.Media.FontFamily.Default };
+        var window = new Window { Content = new SettingsView { DataContext = vm } };
         window.Show();
         var remove = window.GetVisualDescendants().OfType<Button>()
             .First(b => b.CommandParameter is BypassSiteItem { Site: "ru" });
