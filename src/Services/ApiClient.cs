@@ -3,7 +3,8 @@
  * variable; nothing is built in. Every request carries the saved token as a Bearer header. A 401
  * clears the token and raises SessionExpired; any other failure (no connection, timeout, a 4xx/5xx
  * with {"error": "..."}, an unreadable answer) becomes an ApiException with a readable message.
- * The other partial files add their calls on top of the helpers here.
+ * The calls (sign-in, subscription, account, support) sit on top of these helpers; the records at
+ * the end are the JSON answers of the account and support calls.
  */
 using System;
 using System.Collections.Generic;
@@ -25,7 +26,7 @@ public class ApiException : Exception
     public ApiException(string message, int statusCode = 0, Exception? inner = null) : base(message, inner) => StatusCode = statusCode;
 }
 
-public partial class ApiClient
+public class ApiClient
 {
     internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -141,4 +142,84 @@ public partial class ApiClient
 
     public async Task<IReadOnlyList<Broadcast>> GetBroadcastsAsync() =>
         await GetAsync<List<Broadcast>>("broadcasts");
+
+    public Task<DevicesInfo> GetDevicesAsync() => GetAsync<DevicesInfo>("/account/devices");
+
+    public Task RenameDeviceAsync(string hwid, string name) =>
+        SendAsync(HttpMethod.Put, "/account/devices/" + Uri.EscapeDataString(hwid), new { name });
+
+    public Task DeleteDeviceAsync(string hwid) =>
+        SendAsync(HttpMethod.Delete, "/account/devices/" + Uri.EscapeDataString(hwid));
+
+    /// Ссылка с одноразовым кодом для переноса подписки на новое устройство.
+    public async Task<string> GetTransferLinkAsync() =>
+        (await SendAsync<TransferLink>(HttpMethod.Post, "/account/transfer")).Url;
+
+    public Task<ReferralInfo> GetReferralAsync() => GetAsync<ReferralInfo>("/account/referral");
+
+    public Task<List<NewsItem>> GetNewsAsync() => GetAsync<List<NewsItem>>("/news");
+
+    public Task<SupportTicketPage> GetSupportTicketsAsync(bool closed, int page, int pageSize) =>
+        GetAsync<SupportTicketPage>($"support/tickets?status={(closed ? "closed" : "open")}&page={page}&pageSize={pageSize}");
+
+    /// <summary>Reading the messages also marks the support side's replies as read.</summary>
+    public Task<List<SupportMessage>> GetSupportMessagesAsync(long ticketId) =>
+        GetAsync<List<SupportMessage>>($"support/tickets/{ticketId}/messages");
+
+    /// <summary>
+    /// Each file is read whole before sending (shared read, so a log still being written can go too).
+    /// </summary>
+    public async Task<SupportMessage> SendSupportMessageAsync(long ticketId, string text, IEnumerable<string> filePaths)
+    {
+        var form = new MultipartFormDataContent { { new StringContent(text), "text" } };
+        foreach (var path in filePaths)
+        {
+            await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var bytes = new MemoryStream();
+            await file.CopyToAsync(bytes);
+            form.Add(new ByteArrayContent(bytes.ToArray()), "files", Path.GetFileName(path));
+        }
+        var request = new HttpRequestMessage(HttpMethod.Post, $"support/tickets/{ticketId}/messages") { Content = form };
+        return await SendAsync<SupportMessage>(request);
+    }
+
+    public Task<List<SupportQueue>> GetSupportQueuesAsync() => GetAsync<List<SupportQueue>>("support/queues");
+
+    /// <summary>The open ticket that blocks a new one, or null.</summary>
+    public async Task<SupportTicket?> GetActiveSupportTicketAsync() =>
+        (await GetAsync<List<SupportTicket>>("support/tickets/active")).FirstOrDefault();
+
+    public Task<SupportTicket> CreateSupportTicketAsync(string? queueId, string subject, string message, string? subscriptionId) =>
+        SendAsync<SupportTicket>(HttpMethod.Post, "support/tickets", new { queueId, subject, message, subscriptionId });
+
+    public Task CreateSupportTicketAsync(string subject, string message) =>
+        CreateSupportTicketAsync(null, subject, message, null);
+
+    public Task<List<FaqGroup>> GetFaqAsync() => GetAsync<List<FaqGroup>>("support/faq");
 }
+
+public sealed record DeviceInfo(string Hwid, string Name, DateTime LastSeen);
+public sealed record DevicesInfo(int Limit, List<DeviceInfo> Devices);
+public sealed record TransferLink(string Url);
+public sealed record NewsItem(string Title, string Body, DateTime Date);
+
+public sealed record ReferralInfo(string Link, int TotalReferrals, int ActiveReferrals, int TotalBonusDays,
+                                  List<ReferralEntry> Entries)
+{
+    public bool HasEntries => Entries.Count > 0;
+}
+
+public sealed record ReferralEntry(string Username, DateTime JoinedAt, bool IsActive, int RewardDays)
+{
+    public string JoinedLabel => Loc.T("С нами с") + " " + JoinedAt.ToLocalTime().ToString("dd.MM.yyyy");
+    public string RewardStatusLabel => RewardDays > 0 ? $"+{RewardDays} " + Loc.T("дн.") : Loc.T("ожидает оплаты");
+}
+
+public sealed record SupportTicket(long Id, string Title, string? LastMessage, bool IsClosed, DateTime UpdatedAt, int UnreadCount);
+public sealed record SupportTicketPage(List<SupportTicket> Items, bool HasMore);
+public sealed record SupportAttachment(string Name, long Size);
+public sealed record SupportMessage(long Id, string Text, bool IsEvent, bool IsMine, string? SenderName,
+                                    List<SupportAttachment> Attachments, DateTime CreatedAt);
+public sealed record SupportQueue(string Id, string Name);
+public sealed record FaqEntry(string Question, string Answer);
+public sealed record FaqGroup(string Name, List<FaqEntry> Items);
