@@ -35,6 +35,7 @@ public class ControlsTests
         var window = new Window { Width = 500, Height = 700, Content = content };
         window.Show();
         Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
         return window;
     }
 
@@ -44,6 +45,7 @@ public class ControlsTests
         window.MouseDown(p, MouseButton.Left);
         window.MouseUp(p, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
     }
 
     [AvaloniaFact]
