@@ -1,7 +1,9 @@
 /*
  * Shows a dialog window modal over the desktop main window and returns its result; without a
  * visible main window the dialog opens on its own and the default result comes back once it closes.
+ * OpenInOs hands a web address, file or folder to the OS (browser / file manager); failures throw.
  */
+using System.Diagnostics;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -22,4 +24,8 @@ public static class Ui
         await closed.Task;
         return default;
     }
+
+    // UseShellExecute opens the default handler (xdg-open on Linux).
+    public static void OpenInOs(string target) =>
+        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
 }

@@ -5,7 +5,6 @@
  * Terms and Privacy open the backend's pages in the OS browser.
  */
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -105,9 +104,7 @@ public sealed partial class LoginViewModel : ObservableObject
     {
         try
         {
-            var url = _api.BaseAddress.ToString().TrimEnd('/') + path;
-            // UseShellExecute opens the default browser (xdg-open on Linux).
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+            Utils.Ui.OpenInOs(_api.BaseAddress.ToString().TrimEnd('/') + path);
         }
         catch (Exception ex) { ErrorMessage = ex.Message; }
     }

@@ -5,7 +5,6 @@
  */
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -181,7 +180,7 @@ public sealed partial class PlansViewModel : ObservableObject
     /// Открывает адрес в браузере системы.
     internal static void OpenUrl(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { Utils.Ui.OpenInOs(url); }
         catch (Exception) { /* браузера нет (например, под Xvfb) — ничего не делаем */ }
     }
 }

@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -204,7 +203,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     private static void OpenInOs(string path)
     {
-        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose(); }
+        try { Utils.Ui.OpenInOs(path); }
         catch (Exception ex) { VpnEngine.Log($"Не удалось открыть {path}: {ex.Message}"); }
     }
 
