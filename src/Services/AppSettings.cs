@@ -3,7 +3,6 @@
  * written again on every change. The two bypass lists are replaced as a whole, then Save() is called.
  */
 using System.Collections.Generic;
-using System.Text.Json;
 using TorvaRo.Utils;
 
 namespace TorvaRo.Services;
@@ -31,8 +30,7 @@ public sealed class AppSettings
 
     public AppSettings()
     {
-        try { _d = SecretFile.Read(FilePath) is { } json ? JsonSerializer.Deserialize<Data>(json, ApiClient.Json) ?? new() : new(); }
-        catch { _d = new(); }
+        _d = SecretFile.ReadJson<Data>(FilePath) ?? new();
     }
 
     public bool StartWithSystem { get => _d.StartWithSystem; set { _d.StartWithSystem = value; Save(); } }
@@ -50,7 +48,7 @@ public sealed class AppSettings
 
     public void Save()
     {
-        try { SecretFile.Write(FilePath, JsonSerializer.Serialize(_d, ApiClient.Json)); }
+        try { SecretFile.WriteJson(FilePath, _d); }
         catch { /* настройки не критичны: остаются в памяти */ }
     }
 }

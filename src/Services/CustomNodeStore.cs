@@ -4,7 +4,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using TorvaRo.Models;
 
 namespace TorvaRo.Services;
@@ -16,8 +15,7 @@ public sealed class CustomNodeStore
 
     public CustomNodeStore()
     {
-        try { _nodes = SecretFile.Read(FilePath) is { } json ? JsonSerializer.Deserialize<List<VlessNode>>(json, ApiClient.Json) ?? new() : new(); }
-        catch { _nodes = new(); }
+        _nodes = SecretFile.ReadJson<List<VlessNode>>(FilePath) ?? new();
     }
 
     public IReadOnlyList<VlessNode> All => _nodes.ToList();
@@ -34,5 +32,5 @@ public sealed class CustomNodeStore
         if (_nodes.RemoveAll(n => n.Id == id) > 0) Save();
     }
 
-    private void Save() => SecretFile.Write(FilePath, JsonSerializer.Serialize(_nodes, ApiClient.Json));
+    private void Save() => SecretFile.WriteJson(FilePath, _nodes);
 }

@@ -3,7 +3,6 @@
  * folder.
  */
 using System.Collections.Generic;
-using System.Text.Json;
 
 namespace TorvaRo.Services;
 
@@ -14,8 +13,7 @@ public sealed class FavoriteServersStore
 
     public FavoriteServersStore()
     {
-        try { _ids = SecretFile.Read(FilePath) is { } json ? JsonSerializer.Deserialize<HashSet<string>>(json) ?? new() : new(); }
-        catch { _ids = new(); }
+        _ids = SecretFile.ReadJson<HashSet<string>>(FilePath) ?? new();
     }
 
     public bool IsFavorite(string id) => _ids.Contains(id);
@@ -23,6 +21,6 @@ public sealed class FavoriteServersStore
     public void Toggle(string id)
     {
         if (!_ids.Remove(id)) _ids.Add(id);
-        SecretFile.Write(FilePath, JsonSerializer.Serialize(_ids));
+        SecretFile.WriteJson(FilePath, _ids);
     }
 }

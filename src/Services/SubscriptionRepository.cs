@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TorvaRo.Models;
@@ -28,7 +27,6 @@ public sealed class SubscriptionRepository : ObservableObject
     private IReadOnlyList<VlessNode> _nodes = Array.Empty<VlessNode>();
     private VlessNode? _selectedNode;
     private string? _loadError;
-    private bool _isRefreshing;
 
     private static string SelectedPath => SecretFile.PathFor("selected-node.json");
 
@@ -37,8 +35,7 @@ public sealed class SubscriptionRepository : ObservableObject
         Api = api;
         _service = service;
         _customStore = customStore;
-        try { _selectedNode = SecretFile.Read(SelectedPath) is { } json ? JsonSerializer.Deserialize<VlessNode>(json, ApiClient.Json) : null; }
-        catch { _selectedNode = null; }
+        _selectedNode = SecretFile.ReadJson<VlessNode>(SelectedPath);
         ReloadCustomNodes();
     }
 
@@ -47,7 +44,6 @@ public sealed class SubscriptionRepository : ObservableObject
     public IReadOnlyList<Broadcast> Broadcasts { get => _broadcasts; private set => SetProperty(ref _broadcasts, value); }
     public IReadOnlyList<VlessNode> Nodes { get => _nodes; private set => SetProperty(ref _nodes, value); }
     public string? LoadError { get => _loadError; private set => SetProperty(ref _loadError, value); }
-    public bool IsRefreshing { get => _isRefreshing; private set => SetProperty(ref _isRefreshing, value); }
 
     /// <summary>Выбранный узел; хранится между запусками.</summary>
     public VlessNode? SelectedNode
@@ -56,10 +52,7 @@ public sealed class SubscriptionRepository : ObservableObject
         set
         {
             if (!SetProperty(ref _selectedNode, value)) return;
-            try
-            {
-                SecretFile.Write(SelectedPath, value == null ? "" : JsonSerializer.Serialize(value, ApiClient.Json));
-            }
+            try { SecretFile.WriteJson(SelectedPath, value); }
             catch { }
         }
     }
@@ -69,7 +62,6 @@ public sealed class SubscriptionRepository : ObservableObject
 
     private async Task<bool> RunRefreshAsync()
     {
-        IsRefreshing = true;
         try
         {
             if (!Api.Tokens.IsLoggedIn) return false;
@@ -97,10 +89,6 @@ public sealed class SubscriptionRepository : ObservableObject
         {
             LoadError = ex is ApiException ? ex.Message : Loc.T("Не удалось обновить подписку");
             return false;
-        }
-        finally
-        {
-            IsRefreshing = false;
         }
     }
 
