@@ -1,8 +1,8 @@
 /*
  * A glass content panel (Padding, CornerRadius as one number, Child) whose surface is the FlowPanel
  * brush, with an optional Tint brush laid over that surface and a thin outline. The default look
- * comes from a control theme, so styles such as GlassPanel.card / .strong and local values
- * override it.
+ * (FlowPanel, FlowPanelRadius, OutlineVariantBrush) comes from a control theme, so view styles
+ * and local values override it.
  */
 using System;
 using Avalonia;
