@@ -189,7 +189,7 @@ public class App : Application
             // setting is on, a token exists, the engine is neither running nor connecting, and a
             // node is selected; its task is discarded, so startup does not wait for it.
             // Старт из автозапуска (--autostart) с «старт в трее»: окно остаётся спрятанным (lifetime его покажет — прячем следом).
-            if (settings.StartMinimized && desktop.Args?.Contains("--autostart") == true) Dispatcher.UIThread.Post(window.Hide);
+            if (settings.StartMinimized && desktop.Args?.Contains(AutoStartService.Argument) == true) Dispatcher.UIThread.Post(window.Hide);
             else window.Show();
 
             // Автоподключение — только если оно включено в настройках И приложение авторизовано:

@@ -56,13 +56,13 @@ public sealed partial class PlansViewModel : ObservableObject
         _subRepo = subRepo;
         subRepo.PropertyChanged += OnRepoChanged;
         UpdateSubscription();
-        Broadcasts = subRepo.Broadcasts.Select(b => new BroadcastCardViewModel(b)).ToList();
+        UpdateBroadcasts();
     }
 
     private void OnRepoChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(SubscriptionRepository.Broadcasts))
-            Broadcasts = _subRepo.Broadcasts.Select(b => new BroadcastCardViewModel(b)).ToList();
+            UpdateBroadcasts();
         if (e.PropertyName != nameof(SubscriptionRepository.Subscription)) return;
         UpdateSubscription();
         _loading = LoadAccountAsync();
@@ -77,6 +77,9 @@ public sealed partial class PlansViewModel : ObservableObject
         DaysLabel = $"{DaysLeft} " + Loc.T(n % 10 == 1 && n != 11 ? "день" : n % 10 is >= 2 and <= 4 && n / 10 != 1 ? "дня" : "дней");
         ExpiryLabel = sub?.ExpiresAt?.ToLocalTime().ToString("dd.MM.yyyy") ?? "—";
     }
+
+    private void UpdateBroadcasts() =>
+        Broadcasts = _subRepo.Broadcasts.Select(b => new BroadcastCardViewModel(b)).ToList();
 
     /// Устройства, приглашения и новости; без входа (Subscription == null) — пусто.
     private async Task LoadAccountAsync()

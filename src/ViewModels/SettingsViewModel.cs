@@ -211,8 +211,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void RefreshJournal()
     {
         var all = JournalRecorder.ReadAll();
-        Hours = BuildHours(all, DateTime.Now);
-        var day = all.Count > 0 ? all.Max(e => e.Time).Date : DateTime.Today;
+        var now = DateTime.Now;
+        Hours = BuildHours(all, now);
+        var day = JournalDay(all, now);
         JournalEvents = all.Where(e => e.Time.Date == day).Reverse().Take(50)
             .Select(e => new JournalEventRow(e.Time.ToString("HH:mm"), e.Level, e.Title, e.Text)).ToList();
     }
@@ -222,7 +223,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// hours still to come today.</summary>
     public static IReadOnlyList<HourBar> BuildHours(IReadOnlyList<JournalEvent> events, DateTime now)
     {
-        var day = events.Count > 0 ? events.Max(e => e.Time).Date : now.Date;
+        var day = JournalDay(events, now);
         var byHour = events.Where(e => e.Time.Date == day).ToLookup(e => e.Time.Hour);
         int max = Math.Max(1, Enumerable.Range(0, 24).Max(h => byHour[h].Count()));
         return Enumerable.Range(0, 24).Select(h =>
@@ -234,6 +235,10 @@ public sealed partial class SettingsViewModel : ObservableObject
             return new HourBar(count == 0 ? 4 : 8 + 32.0 * count / max, level);
         }).ToList();
     }
+
+    /// <summary>The day the chart and the event list show: the journal's last, today when it is empty.</summary>
+    private static DateTime JournalDay(IReadOnlyList<JournalEvent> events, DateTime now) =>
+        events.Count > 0 ? events.Max(e => e.Time).Date : now.Date;
 
     // ---- ping method ----
     [RelayCommand]
