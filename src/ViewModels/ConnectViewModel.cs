@@ -22,7 +22,6 @@ public sealed partial class ConnectViewModel : ObservableObject
     private readonly SubscriptionRepository _subRepo;
     private readonly PingService _ping;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
-    private readonly List<double> _down = [], _up = [];
     private DateTime? _connectedSince;
     private (long Down, long Up) _lastTraffic;
     private int _ticks;
@@ -120,8 +119,6 @@ public sealed partial class ConnectViewModel : ObservableObject
         else if (!IsConnected && _connectedSince != null)
         {
             _connectedSince = null;
-            _down.Clear();
-            _up.Clear();
             DownHistory = [];
             UpHistory = [];
             ConnectedTimeLabel = "00:00:00";
@@ -155,18 +152,14 @@ public sealed partial class ConnectViewModel : ObservableObject
         _lastTraffic = now;
         DownSpeedLabel = down.ToString("0.00");
         UpSpeedLabel = up.ToString("0.00");
-        DownHistory = Push(_down, down);
-        UpHistory = Push(_up, up);
+        DownHistory = Push(DownHistory, down);
+        UpHistory = Push(UpHistory, up);
         if (++_ticks % 10 == 0) _ = UpdatePingAsync();
     }
 
-    // A new array each time, so the sparkline sees the change.
-    private static double[] Push(List<double> list, double value)
-    {
-        list.Add(value);
-        if (list.Count > HistoryLength) list.RemoveAt(0);
-        return list.ToArray();
-    }
+    // A new array each time (the last HistoryLength values), so the sparkline sees the change.
+    private static double[] Push(IReadOnlyList<double> history, double value) =>
+        [.. history.Skip(history.Count + 1 - HistoryLength), value];
 
     private async Task UpdatePingAsync()
     {
@@ -218,8 +211,8 @@ public sealed partial class ConnectViewModel : ObservableObject
             ShowError(Loc.T("Выберите сервер в списке"), Loc.T("Сервер не выбран"), change: true);
             return;
         }
-        if (!await _vpn.ConnectAsync(node) && _vpn.LastError is { } err)
-            ShowError(err, Loc.T("Не удалось подключиться"), change: true);
+        // A failure is shown by SyncState, which the engine's StateChanged runs.
+        await _vpn.ConnectAsync(node);
     }
 
     [RelayCommand]
