@@ -15,7 +15,7 @@ public static class BackendServer
     private sealed record EmailBody(string? Email);
     private sealed record VerifyBody(string? Email, string? Code);
 
-    private static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
+    internal static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
 
     private static IResult Html(string title, string text) => Results.Content(
         $"<!doctype html><html lang=\"ru\"><meta charset=\"utf-8\"><title>{title}</title><h1>{title}</h1><p>{text}</p></html>",
@@ -82,37 +82,33 @@ public static class BackendServer
             }
         });
 
-        app.MapGet("/subscription", (HttpContext ctx, string? hwid, string? device) =>
+        app.MapGet("/subscription", (HttpContext ctx, string? hwid, string? device) => state.WithAccount(ctx, account =>
         {
-            if (state.Authorize(ctx) is not { } account) return Results.Unauthorized();
-            lock (state.Gate)
+            if (!string.IsNullOrWhiteSpace(hwid))
             {
-                if (!string.IsNullOrWhiteSpace(hwid))
+                var known = account.Devices.FirstOrDefault(d => d.Hwid == hwid);
+                if (known == null)
                 {
-                    var known = account.Devices.FirstOrDefault(d => d.Hwid == hwid);
-                    if (known == null)
-                    {
-                        if (account.Devices.Count >= account.DeviceLimit)
-                            return Error("Достигнут лимит устройств — удалите одно из них в разделе «Устройства»", 403);
-                        account.Devices.Add(known = new Device
-                            { Hwid = hwid, Name = string.IsNullOrWhiteSpace(device) ? "Компьютер" : device.Trim() });
-                    }
-                    known.LastSeen = DateTime.UtcNow;
+                    if (account.Devices.Count >= account.DeviceLimit)
+                        return Error("Достигнут лимит устройств — удалите одно из них в разделе «Устройства»", 403);
+                    account.Devices.Add(known = new Device
+                        { Hwid = hwid, Name = string.IsNullOrWhiteSpace(device) ? "Компьютер" : device.Trim() });
                 }
-                bool paid = account.PaidUntil > DateTime.UtcNow;
-                return Results.Ok(new
-                {
-                    id = account.Id,
-                    isActive = paid,
-                    daysLeft = paid ? (int)Math.Ceiling((account.PaidUntil!.Value - DateTime.UtcNow).TotalDays) : 0,
-                    expiresAt = paid ? account.PaidUntil : null,
-                    trialAvailable = !paid,
-                    subscriptionUrl = paid ? $"{Base(ctx)}/sub/{account.SubscriptionKey}" : null,
-                    cabinetUrl = $"{Base(ctx)}/cabinet",
-                    deviceLimit = account.DeviceLimit,
-                });
+                known.LastSeen = DateTime.UtcNow;
             }
-        });
+            bool paid = account.PaidUntil > DateTime.UtcNow;
+            return Results.Ok(new
+            {
+                id = account.Id,
+                isActive = paid,
+                daysLeft = paid ? (int)Math.Ceiling((account.PaidUntil!.Value - DateTime.UtcNow).TotalDays) : 0,
+                expiresAt = paid ? account.PaidUntil : null,
+                trialAvailable = !paid,
+                subscriptionUrl = paid ? $"{Base(ctx)}/sub/{account.SubscriptionKey}" : null,
+                cabinetUrl = $"{Base(ctx)}/cabinet",
+                deviceLimit = account.DeviceLimit,
+            });
+        }));
 
         // Ссылка подписки: base64 со share-ссылками на локальные порты стенда.
         app.MapGet("/sub/{key}", (string key) =>

@@ -1,6 +1,7 @@
 /*
  * The stand-in's in-memory state: accounts by e-mail with their devices, the last sign-in codes and
- * their expiry, and the tokens handed out. Every access goes under Gate.
+ * their expiry, and the tokens handed out. Every access goes under Gate; WithAccount runs an
+ * endpoint's work there for the account of the request's token.
  */
 using System.Security.Cryptography;
 
@@ -42,6 +43,13 @@ public sealed class BackendState
         if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
         lock (Gate)
             return Tokens.TryGetValue(header[7..].Trim(), out var email) ? Accounts.GetValueOrDefault(email) : null;
+    }
+
+    /// <summary>Runs body under Gate for the authorized account; a bad token answers 401.</summary>
+    public IResult WithAccount(HttpContext ctx, Func<Account, IResult> body)
+    {
+        lock (Gate)
+            return Authorize(ctx) is { } account ? body(account) : Results.Unauthorized();
     }
 
     /// <summary>Аккаунт по почте, новый — при первом входе.</summary>

@@ -4,6 +4,8 @@
  * ticket (an open ticket blocks a new one) and the FAQ groups. The stand-in "support" answers each
  * new ticket once; POST /support/tickets/{id}/close is the operator's side closing a ticket.
  */
+using static TorvaRo.Stubs.Backend.BackendServer;
+
 namespace TorvaRo.Stubs.Backend;
 
 public static class SupportEndpoints
@@ -38,8 +40,6 @@ public static class SupportEndpoints
             new("Сколько устройств можно подключить?", "Лимит устройств указан во вкладке «Аккаунт», лишние устройства можно удалить там же.")])
     ];
 
-    private static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
-
     private static object Dto(Ticket t) => new
     {
         t.Id, t.Title, lastMessage = t.Messages.LastOrDefault(m => !m.IsEvent)?.Text, t.IsClosed,
@@ -55,14 +55,7 @@ public static class SupportEndpoints
         Message Msg(string text, bool isEvent, bool mine, string? sender = null, List<Attachment>? files = null) =>
             new(++nextId, text, isEvent, mine, sender, files ?? [], DateTime.UtcNow);
 
-        // Runs body under the state's lock for an authorized account; a bad token answers 401.
-        IResult WithAccount(HttpContext ctx, Func<Account, IResult> body)
-        {
-            lock (state.Gate)
-                return state.Authorize(ctx) is { } account ? body(account) : Results.Unauthorized();
-        }
-
-        app.MapGet("/support/tickets", (HttpContext ctx, string? status, int? page, int? pageSize) => WithAccount(ctx, a =>
+        app.MapGet("/support/tickets", (HttpContext ctx, string? status, int? page, int? pageSize) => state.WithAccount(ctx, a =>
         {
             int p = Math.Max(page ?? 1, 1), size = Math.Clamp(pageSize ?? 20, 1, 100);
             var all = Of(a).Where(t => t.IsClosed == (status == "closed")).OrderByDescending(t => t.Messages[^1].CreatedAt).ToList();
@@ -70,9 +63,9 @@ public static class SupportEndpoints
         }));
 
         app.MapGet("/support/tickets/active", (HttpContext ctx) =>
-            WithAccount(ctx, a => Results.Json(Of(a).Where(t => !t.IsClosed).Select(Dto).ToList())));
+            state.WithAccount(ctx, a => Results.Json(Of(a).Where(t => !t.IsClosed).Select(Dto).ToList())));
 
-        app.MapPost("/support/tickets", (HttpContext ctx, NewTicket body) => WithAccount(ctx, a =>
+        app.MapPost("/support/tickets", (HttpContext ctx, NewTicket body) => state.WithAccount(ctx, a =>
         {
             if (string.IsNullOrWhiteSpace(body.Message)) return Error("Напишите сообщение");
             if (Of(a).Any(t => !t.IsClosed)) return Error("Уже есть активное обращение", 409);
@@ -85,7 +78,7 @@ public static class SupportEndpoints
             return Results.Json(Dto(t));
         }));
 
-        app.MapGet("/support/tickets/{id:long}/messages", (HttpContext ctx, long id) => WithAccount(ctx, a =>
+        app.MapGet("/support/tickets/{id:long}/messages", (HttpContext ctx, long id) => state.WithAccount(ctx, a =>
         {
             if (Of(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
             t.Unread = 0;
@@ -97,7 +90,7 @@ public static class SupportEndpoints
             var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
             var text = form?["text"].ToString().Trim() ?? "";
             var files = form?.Files.Select(f => new Attachment(f.FileName, f.Length)).ToList() ?? [];
-            return WithAccount(ctx, a =>
+            return state.WithAccount(ctx, a =>
             {
                 if (Of(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
                 if (t.IsClosed) return Error("Обращение закрыто");
@@ -108,7 +101,7 @@ public static class SupportEndpoints
             });
         });
 
-        app.MapPost("/support/tickets/{id:long}/close", (HttpContext ctx, long id) => WithAccount(ctx, a =>
+        app.MapPost("/support/tickets/{id:long}/close", (HttpContext ctx, long id) => state.WithAccount(ctx, a =>
         {
             if (Of(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
             t.IsClosed = true;
@@ -116,7 +109,7 @@ public static class SupportEndpoints
             return Results.Json(Dto(t));
         }));
 
-        app.MapGet("/support/queues", (HttpContext ctx) => WithAccount(ctx, _ => Results.Json(Queues)));
-        app.MapGet("/support/faq", (HttpContext ctx) => WithAccount(ctx, _ => Results.Json(Faq)));
+        app.MapGet("/support/queues", (HttpContext ctx) => state.WithAccount(ctx, _ => Results.Json(Queues)));
+        app.MapGet("/support/faq", (HttpContext ctx) => state.WithAccount(ctx, _ => Results.Json(Faq)));
     }
 }
