@@ -5,6 +5,8 @@
  * items. State lives in memory, per server instance. A friend counts as active while paid; the
  * reward days are only reported here, never added to anyone's subscription (billing stays unpaid).
  */
+using static TorvaRo.Stubs.Backend.BackendServer;
+
 namespace TorvaRo.Stubs.Backend;
 
 public static class AccountEndpoints
@@ -24,53 +26,34 @@ public static class AccountEndpoints
             new { title = "Обход для российских сайтов", body = "Банки и госуслуги открываются напрямую, мимо VPN: список можно дополнить в настройках.", date = new DateTime(2026, 11, 20, 9, 0, 0, DateTimeKind.Utc) },
             new { title = "Приглашайте друзей", body = "За каждого друга с оплаченной подпиской — бонусные дни.", date = new DateTime(2026, 11, 5, 9, 0, 0, DateTimeKind.Utc) },
         };
-        static string BaseUrl(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
-        static IResult Error(string text, int status) => Results.Json(new { error = text }, statusCode: status);
 
         app.MapGet("/account/devices", (HttpContext ctx) =>
-        {
-            lock (state.Gate)
+            state.WithAccount(ctx, acc => Results.Json(new
             {
-                if (state.Authorize(ctx) is not { } acc) return Results.Unauthorized();
-                return Results.Json(new
-                {
-                    limit = acc.DeviceLimit,
-                    devices = acc.Devices.Select(d => new { hwid = d.Hwid, name = d.Name, lastSeen = d.LastSeen }).ToList(),
-                });
-            }
-        });
+                limit = acc.DeviceLimit,
+                devices = acc.Devices.Select(d => new { hwid = d.Hwid, name = d.Name, lastSeen = d.LastSeen }).ToList(),
+            })));
 
         app.MapPut("/account/devices/{hwid}", (HttpContext ctx, string hwid, NameBody body) =>
-        {
-            lock (state.Gate)
+            state.WithAccount(ctx, acc =>
             {
-                if (state.Authorize(ctx) is not { } acc) return Results.Unauthorized();
                 if (string.IsNullOrWhiteSpace(body.Name)) return Error("Введите название устройства", 400);
                 if (acc.Devices.FirstOrDefault(d => d.Hwid == hwid) is not { } device) return Error("Устройство не найдено", 404);
                 device.Name = body.Name.Trim();
                 return Results.Ok();
-            }
-        });
+            }));
 
         app.MapDelete("/account/devices/{hwid}", (HttpContext ctx, string hwid) =>
-        {
-            lock (state.Gate)
-            {
-                if (state.Authorize(ctx) is not { } acc) return Results.Unauthorized();
-                return acc.Devices.RemoveAll(d => d.Hwid == hwid) > 0 ? Results.Ok() : Error("Устройство не найдено", 404);
-            }
-        });
+            state.WithAccount(ctx, acc =>
+                acc.Devices.RemoveAll(d => d.Hwid == hwid) > 0 ? Results.Ok() : Error("Устройство не найдено", 404)));
 
         app.MapPost("/account/transfer", (HttpContext ctx) =>
-        {
-            lock (state.Gate)
+            state.WithAccount(ctx, acc =>
             {
-                if (state.Authorize(ctx) is not { } acc) return Results.Unauthorized();
                 var code = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
                 transferCodes[code] = acc.Email;
                 return Results.Json(new { url = $"{BaseUrl(ctx)}/t/{code}" });
-            }
-        });
+            }));
 
         // Страница переноса: код срабатывает один раз.
         app.MapGet("/t/{code}", (string code) =>
@@ -86,23 +69,18 @@ public static class AccountEndpoints
 
         // Друг, пришедший по ссылке, после входа присылает код приглашения.
         app.MapPost("/account/referral/claim", (HttpContext ctx, CodeBody body) =>
-        {
-            lock (state.Gate)
+            state.WithAccount(ctx, acc =>
             {
-                if (state.Authorize(ctx) is not { } acc) return Results.Unauthorized();
                 var owner = state.Accounts.Values.FirstOrDefault(a => a.ReferralCode == body.Code);
                 if (owner is null || owner == acc) return Error("Неверный код приглашения", 400);
                 if (referredBy.ContainsKey(acc.Email)) return Error("Код приглашения уже применён", 409);
                 referredBy[acc.Email] = (owner.ReferralCode, DateTime.UtcNow);
                 return Results.Ok();
-            }
-        });
+            }));
 
         app.MapGet("/account/referral", (HttpContext ctx) =>
-        {
-            lock (state.Gate)
+            state.WithAccount(ctx, acc =>
             {
-                if (state.Authorize(ctx) is not { } acc) return Results.Unauthorized();
                 var entries = referredBy.Where(r => r.Value.Code == acc.ReferralCode).Select(r =>
                 {
                     bool active = state.Accounts.TryGetValue(r.Key, out var friend) && friend.PaidUntil > DateTime.UtcNow;
@@ -117,13 +95,9 @@ public static class AccountEndpoints
                     totalBonusDays = entries.Sum(e => e.rewardDays),
                     entries,
                 });
-            }
-        });
+            }));
 
         app.MapGet("/news", (HttpContext ctx) =>
-        {
-            lock (state.Gate)
-                return state.Authorize(ctx) is null ? Results.Unauthorized() : Results.Json(news);
-        });
+            state.WithAccount(ctx, _ => Results.Json(news)));
     }
 }

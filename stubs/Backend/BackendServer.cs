@@ -16,6 +16,7 @@ public static class BackendServer
     private sealed record VerifyBody(string? Email, string? Code);
 
     internal static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
+    internal static string BaseUrl(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
 
     private static IResult Html(string title, string text) => Results.Content(
         $"<!doctype html><html lang=\"ru\"><meta charset=\"utf-8\"><title>{title}</title><h1>{title}</h1><p>{text}</p></html>",
@@ -44,7 +45,6 @@ public static class BackendServer
         app.Lifetime.ApplicationStopping.Register(() => listeners.ForEach(l => l.Stop()));
         string[] nodeNames = ["DE · Frankfurt", "NL · Amsterdam", "FI · Helsinki"];
 
-        string Base(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
 
         app.MapPost("/auth/request-code", (EmailBody body) =>
         {
@@ -104,8 +104,8 @@ public static class BackendServer
                 daysLeft = paid ? (int)Math.Ceiling((account.PaidUntil!.Value - DateTime.UtcNow).TotalDays) : 0,
                 expiresAt = paid ? account.PaidUntil : null,
                 trialAvailable = !paid,
-                subscriptionUrl = paid ? $"{Base(ctx)}/sub/{account.SubscriptionKey}" : null,
-                cabinetUrl = $"{Base(ctx)}/cabinet",
+                subscriptionUrl = paid ? $"{BaseUrl(ctx)}/sub/{account.SubscriptionKey}" : null,
+                cabinetUrl = $"{BaseUrl(ctx)}/cabinet",
                 deviceLimit = account.DeviceLimit,
             });
         }));
@@ -131,7 +131,7 @@ public static class BackendServer
             {
                 new { id = "b1", date = started.AddDays(-2), text = "Добавили серверы в Нидерландах и Финляндии.", buttons = Array.Empty<object>() },
                 new { id = "b2", date = started.AddHours(-3), text = "Плановые работы сегодня ночью: возможны короткие перерывы.",
-                      buttons = new[] { new { text = "Подробнее", url = $"{Base(ctx)}/cabinet" } } },
+                      buttons = new[] { new { text = "Подробнее", url = $"{BaseUrl(ctx)}/cabinet" } } },
             }));
 
         app.MapGet("/terms", () => Html("Условия использования", "Стенд: текст условий использования сервиса."));
