@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using TorvaRo.Models;
 
 namespace TorvaRo.Services;
@@ -22,15 +21,14 @@ public abstract class SeenNotifier
     protected SeenNotifier(string fileName)
     {
         _path = SecretFile.PathFor(fileName);
-        try { _seen = JsonSerializer.Deserialize<HashSet<string>>(SecretFile.Read(_path) ?? "[]") ?? new(); }
-        catch (JsonException) { _seen = new(); }
+        _seen = SecretFile.ReadJson<HashSet<string>>(_path) ?? new();
     }
 
     /// <summary>Raises the notification unless this id was announced before.</summary>
     protected void Notify(string id, string title, string text)
     {
         if (!_seen.Add(id)) return;
-        try { SecretFile.Write(_path, JsonSerializer.Serialize(_seen)); }
+        try { SecretFile.WriteJson(_path, _seen); }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { }
         NotificationRequested?.Invoke(title, text);
     }

@@ -5,7 +5,6 @@
  * the mode, the palette or the variant actually shown changes, so brushes built in code follow.
  */
 using System;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Styling;
 
@@ -32,15 +31,12 @@ public sealed class ThemeService
 
     public void Initialize()
     {
-        try
+        // Нет файла или он испорчен — тема по умолчанию.
+        if (SecretFile.ReadJson<Saved>(FilePath) is { } s)
         {
-            if (SecretFile.Read(FilePath) is { } json && JsonSerializer.Deserialize<Saved>(json) is { } s)
-            {
-                Mode = s.Mode is "light" or "dark" ? s.Mode : "auto";
-                PaletteId = Palettes.ById(s.PaletteId).Id;
-            }
+            Mode = s.Mode is "light" or "dark" ? s.Mode : "auto";
+            PaletteId = Palettes.ById(s.PaletteId).Id;
         }
-        catch (JsonException) { /* испорченный файл — тема по умолчанию */ }
         if (Application.Current is { } app)
             app.ActualThemeVariantChanged += (_, _) => Changed?.Invoke();
         Apply();
@@ -60,7 +56,7 @@ public sealed class ThemeService
 
     private void Save()
     {
-        try { SecretFile.Write(FilePath, JsonSerializer.Serialize(new Saved(Mode, PaletteId))); }
+        try { SecretFile.WriteJson(FilePath, new Saved(Mode, PaletteId)); }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { /* выбор действует до перезапуска */ }
         Apply();
         Changed?.Invoke();
