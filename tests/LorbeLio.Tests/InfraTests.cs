@@ -1,14 +1,17 @@
 /*
- * Rules of the shared pieces: converters, language switch with fallback, font scale follow-up,
- * crash report handed back once.
+ * Rules of the shared pieces: converters, language switch with fallback, markup keys that carry
+ * their spaces, font scale follow-up, crash report handed back once.
  */
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using TorvaRo.Converters;
 using TorvaRo.Services;
 using TorvaRo.Utils;
+using TorvaRo.Views;
 
 namespace TorvaRo.Tests;
 
@@ -48,6 +51,23 @@ public class InfraTests
         finally { Loc.Instance.Set("ru"); }
         Assert.Equal("Повторить", item.Value);
         Assert.Equal(3, raised);
+    }
+
+    [AvaloniaFact]
+    public void MarkupKeysWithSpacesAreTranslated()
+    {
+        static string[] Runs(Control view) => view.GetLogicalDescendants().OfType<TextBlock>()
+            .SelectMany(t => t.Inlines?.OfType<Run>() ?? []).Select(r => r.Text ?? "").ToArray();
+        foreach (var (code, sent) in new[] { ("en", "Sent to "), ("zh", "已发送至 ") })
+        {
+            try
+            {
+                Loc.Instance.Set(code);
+                Assert.Contains(sent, Runs(new LoginView()));
+                Assert.Contains(" MB/s", Runs(new ConnectView()));
+            }
+            finally { Loc.Instance.Set("ru"); }
+        }
     }
 
     [AvaloniaFact]
