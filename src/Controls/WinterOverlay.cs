@@ -93,7 +93,7 @@ public sealed class WinterOverlay : Control
     private struct Flake
     {
         /// <summary>
-        /// Y falls at Vy px/s; Rot is advanced by Rs per second and turned into radians in Render;
+        /// Y falls at Vy px/s; Rot, in radians, is advanced by Rs per second;
         /// Ph, Ph2 and Ph3 are phases that drive sway, side wobble and fall-speed variation.
         /// </summary>
         public double X, Y, Vy, Size, Alpha, Rot, Rs, Ph, Ph2, Ph3;
@@ -479,9 +479,8 @@ public sealed class WinterOverlay : Control
                 // Bulb parts below are drawn in local coordinates with the hanging point at the
                 // origin: stem 0–3.4, socket 3–10.4 and glass 10–25.2 px down.
                 var m = Matrix.CreateScale(cx, cx)
-                        * Matrix.CreateTranslation(px, py)
                         * Matrix.CreateRotation(tiltRad)
-                        * Matrix.CreateTranslation(-px, -py);
+                        * Matrix.CreateTranslation(px, py);
 
                 using var t = dc.PushTransform(m);
 
@@ -511,12 +510,12 @@ public sealed class WinterOverlay : Control
             double y = p.Y;
             double size = p.Size;
             var sprite = p.Front ? _frontSprites[p.Spr] : _backSprites[p.Spr];
-            double rotRad = p.Rot * Math.PI / 180.0;
+            double rotRad = p.Rot;
 
             var m = Matrix.CreateTranslation(x - size / 2, y - size / 2)
-                    * Matrix.CreateTranslation(x, y)
+                    * Matrix.CreateTranslation(-x, -y)
                     * Matrix.CreateRotation(rotRad)
-                    * Matrix.CreateTranslation(-x, -y);
+                    * Matrix.CreateTranslation(x, y);
 
             using var t = dc.PushTransform(m);
             // Flake alpha is scaled again, so the strongest flake (0.86) shows at about 0.5
@@ -534,6 +533,8 @@ public sealed class WinterOverlay : Control
         // Sprites are rebuilt only on first use or when the theme switches the snow color.
         if (_backSprites is not null && _spriteColor == snow) return;
         _spriteColor = snow;
+        // The old bitmaps of the other theme are released before new ones replace them.
+        foreach (var old in (_backSprites ?? []).Concat(_frontSprites ?? [])) (old as IDisposable)?.Dispose();
         _backSprites = new IImage[3];
         _frontSprites = new IImage[3];
         double[] backSizes = { 7, 6, 5 };
@@ -617,9 +618,10 @@ public sealed class WinterOverlay : Control
             }
             for (int arm = 0; arm < 6; arm++)
             {
-                // The single Arm routine is drawn six times, rotated by 60° each time, to give
-                // sixfold symmetry.
-                var m = Matrix.CreateRotation(arm * (360.0 / 6) * Math.PI / 180.0);
+                // The single Arm routine is drawn six times, rotated by 60° each time about the
+                // bitmap's centre, to give sixfold symmetry.
+                var m = Matrix.CreateRotation(arm * (360.0 / 6) * Math.PI / 180.0)
+                        * Matrix.CreateTranslation(half, half);
                 using var st = dc.PushTransform(m);
                 Arm();
             }

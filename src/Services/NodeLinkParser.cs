@@ -118,7 +118,7 @@ public static class NodeLinkParser
         rest = rest[(at + 1)..];
 
         int questionMark = rest.IndexOf('?');
-        string hostPort = questionMark >= 0 ? rest[..questionMark] : rest;
+        string hostPort = (questionMark >= 0 ? rest[..questionMark] : rest).TrimEnd('/');
         // query keeps its leading '?', which ParseQuery strips.
         string query = questionMark >= 0 ? rest[questionMark..] : "";
         var parameters = ParseQuery(query);
@@ -143,7 +143,7 @@ public static class NodeLinkParser
             ? sec
             : parameters.ContainsKey("pbk") ? "reality" : "none";
 
-        var stream = new JsonObject();
+        var stream = new JsonObject { ["network"] = network };
         // Only ws, grpc, xhttp and http add a transport block; any other network name leaves the
         // stream object without one.
         if (network == "ws")
@@ -246,7 +246,7 @@ public static class NodeLinkParser
                 }
             };
         }
-        // Stream settings are attached for both protocols, even when the object is empty.
+        // Stream settings, with at least the network name, are attached for both protocols.
         outbound["streamSettings"] = stream;
 
         return (outbound, host, port, uuid);
@@ -273,7 +273,7 @@ public static class NodeLinkParser
         if (string.IsNullOrEmpty(sni)) sni = Text(json["host"]);
         string? fingerprint = Text(json["fp"]);
 
-        var stream = new JsonObject();
+        var stream = new JsonObject { ["network"] = network };
         if (network == "ws")
         {
             var ws = new JsonObject();
@@ -339,7 +339,8 @@ public static class NodeLinkParser
             if (colon < 0) throw new FormatException("нет метода шифрования");
             method = credential[..colon];
             password = credential[(colon + 1)..];
-            hostPort = rest[(at + 1)..];
+            // A path or plugin query after the port ("host:8388/?plugin=...") is not part of it.
+            hostPort = rest[(at + 1)..].Split('/', '?')[0];
         }
         else
         {

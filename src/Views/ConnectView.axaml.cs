@@ -15,6 +15,8 @@ namespace TorvaRo.Views;
 
 public partial class ConnectView : UserControl
 {
+    private ConnectViewModel? _vm;
+
     public ConnectView()
     {
         // These entries are set before InitializeComponent so that markup lookups of these keys
@@ -26,12 +28,13 @@ public partial class ConnectView : UserControl
 
         InitializeComponent();
 
-        // Each new view model is subscribed, and the colours are recomputed straight away so they
-        // match it.
+        // Each new view model is subscribed in place of the old one, and the colours are recomputed
+        // straight away so they match it.
         DataContextChanged += (_, _) =>
         {
-            if (DataContext is ConnectViewModel vm)
-                vm.PropertyChanged += OnVmPropertyChanged;
+            if (_vm is not null) _vm.PropertyChanged -= OnVmPropertyChanged;
+            _vm = DataContext as ConnectViewModel;
+            if (_vm is not null) _vm.PropertyChanged += OnVmPropertyChanged;
             ApplyState();
         };
 
@@ -40,6 +43,11 @@ public partial class ConnectView : UserControl
             if (ThemeService.Current is { } theme)
                 theme.Changed += ApplyState;
             ApplyState();
+        };
+        DetachedFromVisualTree += (_, _) =>
+        {
+            if (ThemeService.Current is { } theme)
+                theme.Changed -= ApplyState;
         };
     }
 

@@ -1,8 +1,8 @@
 /*
  * Backend client and stores against the in-process stand-in: sign-in with the right, wrong and
  * expired code; a 401 clears the token and raises SessionExpired; an unpaid account gives no nodes
- * and a reason; a paid one gets reachable nodes from its link; JSON configs in a subscription; the
- * refused trial.
+ * and a reason; a paid one gets reachable nodes from its link; JSON configs in a subscription; share
+ * links keep their transport and port; the refused trial.
  */
 using System.Net.Sockets;
 using TorvaRo.Services;
@@ -116,5 +116,14 @@ public class BackendTests(BackendFixture backend)
         Assert.Equal(["DE · Berlin", "🇳🇱 Amsterdam"], mixed.Select(n => n.Name));
         Assert.Equal("Berlin", mixed[0].City);
         Assert.All(mixed, n => Assert.StartsWith("sub-", n.Id));
+
+        // The link's transport reaches the stream settings, and a path after the port is not part of it.
+        var ws = NodeLinkParser.Parse("vless://u1@de.example.org:8443/?type=ws&path=%2Fws#ws").Node!;
+        Assert.Equal(8443, ws.Port);
+        Assert.Contains("\"network\":\"ws\"", ws.ConnectPayloadJson);
+        var vmess = NodeLinkParser.Parse("vmess://" + Convert.ToBase64String("""{"add":"v.example.org","port":443,"id":"u2","net":"grpc"}"""u8)).Node!;
+        Assert.Contains("\"network\":\"grpc\"", vmess.ConnectPayloadJson);
+        var ss = NodeLinkParser.Parse("ss://" + Convert.ToBase64String("aes-256-gcm:pw"u8) + "@s.example.org:8388/?plugin=obfs-local#ss").Node!;
+        Assert.Equal(("s.example.org", 8388), (ss.Host, ss.Port));
     }
 }

@@ -1,9 +1,11 @@
 /*
  * Rules of the app's own controls: the code cells take typed and pasted digits and raise Completed
- * once, PagedItems pages a long list, a segment click selects and runs SelectCommand, and
- * CountryCodeText's Text is its Code.
+ * once, PagedItems pages a long list, a segment click selects and runs SelectCommand,
+ * CountryCodeText's Text is its Code, and the winter garland and flakes are drawn where they hang and fall.
  */
 using System.ComponentModel;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -14,6 +16,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
@@ -37,6 +40,26 @@ public class ControlsTests
         Dispatcher.UIThread.RunJobs();
         window.UpdateLayout();
         return window;
+    }
+
+    // The frame's pixels that are not the black background, with how far apart their colour channels
+    // are (0 for grey); the first frame captured may still be the one drawn before the last change.
+    private static List<(int X, int Y, int Spread)> Lit(Window window)
+    {
+        window.CaptureRenderedFrame()?.Dispose();
+        using var frame = window.CaptureRenderedFrame()!;
+        using var fb = frame.Lock();
+        var bytes = new byte[fb.RowBytes * fb.Size.Height];
+        Marshal.Copy(fb.Address, bytes, 0, bytes.Length);
+        var lit = new List<(int, int, int)>();
+        for (int y = 0; y < fb.Size.Height; y++)
+            for (int x = 0; x < fb.Size.Width; x++)
+            {
+                int i = y * fb.RowBytes + x * 4;
+                int[] c = [bytes[i], bytes[i + 1], bytes[i + 2]];
+                if (c.Sum() > 60) lit.Add((x, y, c.Max() - c.Min()));
+            }
+        return lit;
     }
 
     private static void Click(Window window, Control target)
@@ -145,5 +168,40 @@ public class ControlsTests
         text.Code = "FR";
         Assert.Equal("FR", text.Text);
         Assert.Same(CountryCodeText.CodeProperty, CountryCodeText.TextProperty);
+    }
+
+    [AvaloniaFact]
+    public void Winter_garland_hangs_across_the_top_and_a_flake_is_drawn_whole_where_it_is()
+    {
+        var garland = new Window { Width = 600, Height = 300, Background = Brushes.Black, Content = new WinterOverlay() };
+        garland.Show();
+        garland.Activate();
+        // Coloured bulbs (flakes are grey) hang along the wire, right across the top.
+        var bulbs = Lit(garland).Where(p => p.Spread > 100).ToList();
+        garland.Close();
+
+        // One still flake at (200, 150), turned a quarter round.
+        var overlay = new WinterOverlay();
+        var type = typeof(WinterOverlay);
+        var flake = Activator.CreateInstance(type.GetNestedType("Flake", BindingFlags.NonPublic)!)!;
+        foreach (var (name, value) in new (string, object)[] { ("X", 200.0), ("Y", 150.0), ("Size", 23.0), ("Alpha", 1.0), ("Rot", Math.PI / 2), ("Spr", 1), ("Front", true) })
+            flake.GetType().GetField(name)!.SetValue(flake, value);
+        ((System.Collections.IList)type.GetField("_flakes", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(overlay)!).Add(flake);
+        type.GetField("_sceneWidth", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(overlay, 400.0);
+        var snow = new Window { Width = 400, Height = 300, Background = Brushes.Black, Content = overlay };
+        snow.Show();
+        var lit = Lit(snow);
+        snow.Close();
+
+        if (!WinterOverlay.InSeason())
+        {
+            Assert.Empty(bulbs);
+            Assert.Empty(lit);
+            return;
+        }
+        Assert.Contains(bulbs, p => p.X > 450 && p.Y < 50);
+        Assert.Contains(bulbs, p => p.X < 150 && p.Y < 50);
+        Assert.InRange(lit.Average(p => p.X), 197, 203);
+        Assert.InRange(lit.Average(p => p.Y), 147, 153);
     }
 }

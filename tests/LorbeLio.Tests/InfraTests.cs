@@ -32,7 +32,8 @@ public class InfraTests
         Assert.Equal(true, Run(Conv.IsZero, 0, null));
     }
 
-    [Fact]
+    // On the UI thread, where the language picker switches it: what follows the language touches views.
+    [AvaloniaFact]
     public void LanguageSwitchFollowsAndFallsBack()
     {
         var item = Loc.Instance.Item("Повторить");
