@@ -188,7 +188,7 @@ public sealed partial class PlansViewModel : ObservableObject
     }
 }
 
-/// Строка устройства (шаблон — PlansView RowTemplates.Build_1).
+/// Строка устройства (шаблон — PlansView RowTemplates.BuildDeviceRow).
 public sealed partial class DeviceRow(DeviceInfo info) : ObservableObject
 {
     public string Hwid { get; } = info.Hwid;

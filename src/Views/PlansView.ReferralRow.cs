@@ -1,5 +1,5 @@
 /*
- * Builds one plans-list row as a four-column grid and returns it. Build_2 creates each control,
+ * Builds one plans-list row as a four-column grid and returns it. BuildReferralRow creates each control,
  * places it in a column, and binds its text and visibility to properties of the row's data
  * context. Colors and corner radius come from dynamic resources, so they follow resource changes.
  * Every TextBlock gets its size through SetFontSize. The status pill carries a "refStatus" class,
@@ -21,7 +21,7 @@ public partial class PlansView : UserControl
 {
     private partial class RowTemplates
     {
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildReferralRow(IServiceProvider serviceProvider)
         {
             // The columns are badge (Auto), name (*), bonus (Auto) and status (Auto), so the name
             // column takes whatever width the three Auto columns leave.

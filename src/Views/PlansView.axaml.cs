@@ -23,13 +23,12 @@ public partial class PlansView : UserControl
         // Loads the markup; without this call the control shows nothing.
         // Named controls stay unset until this loads the markup.
         InitializeComponent();
-        // Строка устройства — полная форма из RowTemplates.Build_1 (меню переименовать/удалить);
-        // класс переименован из XamlClosure_9: компилятор XAML создаёт в PlansView вложенный тип с тем же именем.
+        // Строка устройства — полная форма из RowTemplates.BuildDeviceRow (меню переименовать/удалить).
         var provider = new RootScope(NameScope.GetNameScope(this));
-        DevicesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)RowTemplates.Build_1(provider));
+        DevicesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)RowTemplates.BuildDeviceRow(provider));
     }
 
-    /// Отдаёт Build_1 область имён этого представления, чтобы #PlansRoot находился.
+    /// Отдаёт BuildDeviceRow область имён этого представления, чтобы #PlansRoot находился.
     private sealed class RootScope(INameScope? scope) : IServiceProvider, ITypeDescriptorContext
     {
         public object? GetService(Type serviceType) => serviceType == typeof(INameScope) ? scope : null;

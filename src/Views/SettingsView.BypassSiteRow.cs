@@ -1,6 +1,6 @@
 /*
  * Creates in code the controls for one list row: a thin separator above a two-column grid that
- * holds a stack of text and a remove button. Build_9 receives the service provider that markup
+ * holds a stack of text and a remove button. BuildBypassSiteRow receives the service provider that markup
  * extensions need, and it passes their results to SetOrBind, which either binds each result or
  * sets it. The text and the command parameter bind to the row's own DataContext, and the command
  * comes from the DataContext of the enclosing ItemsControl. The returned StackPanel sets no
@@ -16,21 +16,15 @@ using Avalonia.Media;
 namespace TorvaRo.Views {
     
     
-    /// <summary>
-    /// SettingsView
-    /// </summary>
-    public partial class SettingsView : global::Avalonia.Controls.UserControl {
+    public partial class SettingsView : UserControl {
         
-        /// <summary>
-        /// CodeRows
-        /// </summary>
         private partial class CodeRows {
             
-            public static object Build_9(global::System.IServiceProvider serviceProvider) {
+            public static object BuildBypassSiteRow(IServiceProvider serviceProvider) {
                 var root = new StackPanel();
                 
                 // <Rectangle Classes="hair pagedSep"/>
-                var separator = new global::Avalonia.Controls.Shapes.Rectangle();
+                var separator = new Avalonia.Controls.Shapes.Rectangle();
                 root.Children.Add(separator);
                 separator.Classes.Add("hair");
                 separator.Classes.Add("pagedSep");
@@ -52,7 +46,7 @@ namespace TorvaRo.Views {
                 row.Children.Add(texts);
                 texts.VerticalAlignment = VerticalAlignment.Center;
                 
-                // <TextBlock Text="{Binding Shown}" FontWeight="SemiBold" FontSize="{fs:FontScale 14}" TextTrimming="CharacterEllipsis"/>
+                // <TextBlock Text="{Binding Shown}" FontWeight="SemiBold" FontSize="{u:Fs 14}" TextTrimming="CharacterEllipsis"/>
                 var title = new TextBlock();
                 texts.Children.Add(title);
                 title.Bind(TextBlock.TextProperty, new Binding("Shown"));
@@ -64,7 +58,7 @@ namespace TorvaRo.Views {
                 // ending in an ellipsis.
                 title.TextTrimming = TextTrimming.CharacterEllipsis;
                 
-                // <TextBlock Classes="muted" Text="{tt:Tr 'вместе с поддоменами'}" FontSize="{fs:FontScale 11}" Margin="0 1 0 0"/>
+                // <TextBlock Classes="muted" Text="{c:T 'вместе с поддоменами'}" FontSize="{u:Fs 11}" Margin="0 1 0 0"/>
                 var hint = new TextBlock();
                 texts.Children.Add(hint);
                 hint.Classes.Add("muted");
@@ -102,12 +96,12 @@ namespace TorvaRo.Views {
                 iconBorder.Bind(Border.BackgroundProperty, new DynamicResourceExtension("HairBrush"));
                 
                 // <Path Classes="icon" Data="{StaticResource IconClose}" Width="12" Height="12"/>
-                var icon = new global::Avalonia.Controls.Shapes.Path();
+                var icon = new Avalonia.Controls.Shapes.Path();
                 iconBorder.Child = icon;
                 icon.Classes.Add("icon");
                 // The static resource is looked up once, when the row is built, through the same
                 // service provider.
-                SetOrBind(icon, global::Avalonia.Controls.Shapes.Path.DataProperty, new StaticResourceExtension("IconClose").ProvideValue(serviceProvider));
+                SetOrBind(icon, Avalonia.Controls.Shapes.Path.DataProperty, new StaticResourceExtension("IconClose").ProvideValue(serviceProvider));
                 icon.Width = 12;
                 icon.Height = 12;
                 

@@ -1,13 +1,12 @@
 /*
- * Builds two list item templates in code: Build_5 makes one bar of an hourly chart, and Build_6
+ * Builds two list item templates in code: BuildHourBar makes one bar of an hourly chart, and BuildJournalEvent
  * makes one row of a connection-event list. Each element is wrapped in BeginInit and EndInit, and
- * a child's EndInit always comes before its parent's. Build_6 passes its service provider to each
+ * a child's EndInit always comes before its parent's. BuildJournalEvent passes its service provider to each
  * font-size extension and sends the result through ApplyFontSize. All values come from bindings on
  * the item's data context: Height and Level for a bar, and Time, Level, Title, Text and HasText
  * for a row.
  */
 using System;
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -21,16 +20,13 @@ using TorvaRo.Utils;
 namespace TorvaRo.Views {
     
     
-    /// <summary>
-    /// SettingsView
-    /// </summary>
     public partial class SettingsView : Avalonia.Controls.UserControl {
         
         private partial class CodeRows {
             
-            public static object Build_5(IServiceProvider param) {
+            public static object BuildHourBar(IServiceProvider serviceProvider) {
                 var bar = new Border();
-                ((ISupportInitialize)bar).BeginInit();
+                bar.BeginInit();
                 // The height comes straight from the item. Bottom alignment makes bars of
                 // different heights share one baseline and grow upward.
                 bar.Bind(Layoutable.HeightProperty, new Binding("Height"));
@@ -54,25 +50,25 @@ namespace TorvaRo.Views {
                     Converter = Conv.StringIn,
                     ConverterParameter = "future"
                 }, null);
-                ((ISupportInitialize)bar).EndInit();
+                bar.EndInit();
                 return bar;
             }
             
-            public static object Build_6(IServiceProvider param) {
+            public static object BuildJournalEvent(IServiceProvider serviceProvider) {
                 // The root stacks a thin separator above the event row, so every row is drawn with
                 // its own separator line.
                 var root = new StackPanel();
-                ((ISupportInitialize)root).BeginInit();
+                root.BeginInit();
 
                 var separator = new Rectangle();
-                ((ISupportInitialize)separator).BeginInit();
+                separator.BeginInit();
                 root.Children.Add(separator);
                 separator.Classes.Add("hair");
                 separator.Classes.Add("pagedSep");
-                ((ISupportInitialize)separator).EndInit();
+                separator.EndInit();
 
                 var grid = new Grid();
-                ((ISupportInitialize)grid).BeginInit();
+                grid.BeginInit();
                 root.Children.Add(grid);
                 // There are three columns: a fixed 44-pixel column for the time, an auto-sized
                 // column for the dot, and a star column that takes all remaining width for the
@@ -85,19 +81,19 @@ namespace TorvaRo.Views {
                 grid.Margin = new Thickness(14, 10, 14, 10);
 
                 var timeText = new TextBlock();
-                ((ISupportInitialize)timeText).BeginInit();
+                timeText.BeginInit();
                 // The time block sets no column, so it stays in column 0.
                 grid.Children.Add(timeText);
                 timeText.Bind(TextBlock.TextProperty, new Binding("Time"));
                 timeText.FontWeight = FontWeight.Bold;
                 // The extension may return either a binding or a plain value, so ApplyFontSize
                 // handles both.
-                ApplyFontSize(timeText, new FsExtension(12).ProvideValue(param));
+                ApplyFontSize(timeText, new FsExtension(12).ProvideValue(serviceProvider));
                 timeText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondaryBrush"));
-                ((ISupportInitialize)timeText).EndInit();
+                timeText.EndInit();
 
                 var dot = new Ellipse();
-                ((ISupportInitialize)dot).BeginInit();
+                dot.BeginInit();
                 grid.Children.Add(dot);
                 Grid.SetColumn(dot, 1);
                 dot.Width = 8;
@@ -121,29 +117,29 @@ namespace TorvaRo.Views {
                     Converter = Conv.StringIn,
                     ConverterParameter = "switch"
                 }, null);
-                ((ISupportInitialize)dot).EndInit();
+                dot.EndInit();
 
                 var textPanel = new StackPanel();
-                ((ISupportInitialize)textPanel).BeginInit();
+                textPanel.BeginInit();
                 grid.Children.Add(textPanel);
                 Grid.SetColumn(textPanel, 2);
 
                 var titleText = new TextBlock();
-                ((ISupportInitialize)titleText).BeginInit();
+                titleText.BeginInit();
                 textPanel.Children.Add(titleText);
                 titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
                 titleText.FontWeight = FontWeight.SemiBold;
-                ApplyFontSize(titleText, new FsExtension(13.5).ProvideValue(param));
+                ApplyFontSize(titleText, new FsExtension(13.5).ProvideValue(serviceProvider));
                 // Trimming keeps a long title on one line with an ellipsis instead of pushing the
                 // row wider.
                 titleText.TextTrimming = TextTrimming.CharacterEllipsis;
-                ((ISupportInitialize)titleText).EndInit();
+                titleText.EndInit();
 
                 var detailText = new TextBlock();
-                ((ISupportInitialize)detailText).BeginInit();
+                detailText.BeginInit();
                 textPanel.Children.Add(detailText);
                 detailText.Bind(TextBlock.TextProperty, new Binding("Text"));
-                ApplyFontSize(detailText, new FsExtension(11.5).ProvideValue(param));
+                ApplyFontSize(detailText, new FsExtension(11.5).ProvideValue(serviceProvider));
                 detailText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondaryBrush"));
                 detailText.TextWrapping = TextWrapping.Wrap;
                 // Wrapping lets the detail span several lines, but the 34-pixel cap stops a long
@@ -154,11 +150,11 @@ namespace TorvaRo.Views {
                 // The detail block is shown only when HasText is true, so a row without detail
                 // takes up just the title's height.
                 detailText.Bind(Visual.IsVisibleProperty, new Binding("HasText"));
-                ((ISupportInitialize)detailText).EndInit();
+                detailText.EndInit();
 
-                ((ISupportInitialize)textPanel).EndInit();
-                ((ISupportInitialize)grid).EndInit();
-                ((ISupportInitialize)root).EndInit();
+                textPanel.EndInit();
+                grid.EndInit();
+                root.EndInit();
                 return root;
             }
 

@@ -30,11 +30,11 @@ public partial class SettingsView : UserControl
         InitializeComponent();
         // The rows built in code become the lists' item templates.
         var services = new TemplateServices(this);
-        HoursList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.Build_5(services));
-        JournalList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.Build_6(services));
+        HoursList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.BuildHourBar(services));
+        JournalList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.BuildJournalEvent(services));
         PingMethodsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildPingMethodItem());
         BypassAppsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBypassAppItem());
-        BypassSitesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.Build_9(services));
+        BypassSitesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CodeRows.BuildBypassSiteRow(services));
     }
 
     private SettingsViewModel? Vm => DataContext as SettingsViewModel;
