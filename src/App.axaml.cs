@@ -29,7 +29,7 @@ public class App : Application
     /// Created once at startup from the VPN engine and the subscription repository, and held in a
     /// field for the life of the application.
     /// </summary>
-    private global::TorvaRo.Services.JournalRecorder? _journalRecorder;
+    private JournalRecorder? _journalRecorder;
     /// <summary>
     /// The timers are kept as fields so ExitApp can stop them before shutdown; DispatcherTimer
     /// ticks run on the UI thread.
@@ -70,7 +70,7 @@ public class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             // Закрытие окна НЕ должно завершать приложение — оно прячется в панель
-            // (OnWindowClosing) и продолжает работать; выход только через меню «Выйти».
+            // (window.Closing) и продолжает работать; выход только через меню «Выйти».
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
             // Сначала тема — иначе первый же кадр окна рисуется со стандартной светлой темой FluentTheme.
@@ -104,7 +104,7 @@ public class App : Application
             var updateNotifier = new UpdateNotifier();
             var vpn = new VpnEngine();
             // Журнал для поддержки (диагностика): «выбрал сервер → подключился»
-            _journalRecorder = new global::TorvaRo.Services.JournalRecorder(vpn, subRepo);
+            _journalRecorder = new JournalRecorder(vpn, subRepo);
 
             var loginVm = new LoginViewModel(api, tokenStore);
             // A single PingSettings instance is passed to ConnectViewModel, PingService and
@@ -127,7 +127,7 @@ public class App : Application
             // SessionExpired does not run the UI work itself.
             api.SessionExpired += () => Dispatcher.UIThread.Post(mainVm.HandleSessionExpired);
 
-            var window = new Views.MainWindow { DataContext = mainVm };
+            var window = new MainWindow { DataContext = mainVm };
             desktop.MainWindow = window;
 
             // Глобальный хоткей переключает подключение.
@@ -177,7 +177,7 @@ public class App : Application
             {
                 // Example: minimised but visible gives false, hidden gives false, and only a
                 // visible, non-minimised window gives true.
-                if (e.Property == Visual.IsVisibleProperty || e.Property == Avalonia.Controls.Window.WindowStateProperty)
+                if (e.Property == Visual.IsVisibleProperty || e.Property == Window.WindowStateProperty)
                     connectVm.IsWindowVisible = window.IsVisible && window.WindowState != WindowState.Minimized;
             };
 
@@ -185,13 +185,13 @@ public class App : Application
             if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatableLifetime)
                 activatableLifetime.Activated += (_, _) => tray?.ShowWindow();
 
-            // After the window is shown, auto-connect runs only when preview mode is off, the
-            // setting is on, a token exists, the engine is neither running nor connecting, and a
-            // node is selected; its task is discarded, so startup does not wait for it.
             // Старт из автозапуска (--autostart) с «старт в трее»: окно остаётся спрятанным (lifetime его покажет — прячем следом).
             if (settings.StartMinimized && desktop.Args?.Contains(AutoStartService.Argument) == true) Dispatcher.UIThread.Post(window.Hide);
             else window.Show();
 
+            // After the window is shown, auto-connect runs only when preview mode is off, the
+            // setting is on, a token exists, the engine is neither running nor connecting, and a
+            // node is selected; its task is discarded, so startup does not wait for it.
             // Автоподключение — только если оно включено в настройках И приложение авторизовано:
             // иначе на экране логина VPN молча поднялся бы от токена, оставшегося от прошлого выхода.
             if (Environment.GetEnvironmentVariable("BELLATOR_UI_PREVIEW") != "1" && settings.AutoConnectOnLaunch && tokenStore.IsLoggedIn && !vpn.IsRunning && !vpn.IsConnecting &&
@@ -227,7 +227,7 @@ public class App : Application
             // This local function is shared by the startup check and the daily timer. It passes
             // every result, null included, to the settings view model, but raises a notification
             // only when an update was found.
-            async System.Threading.Tasks.Task CheckForUpdateAsync()
+            async Task CheckForUpdateAsync()
             {
                 var update = await updateService.CheckForUpdateAsync();
                 settingsVm.ApplyBackgroundUpdateCheck(update);
@@ -240,10 +240,10 @@ public class App : Application
     }
 
     /// <summary>Отправляет отчёт о креше прошлого запуска в поддержку после подтверждения пользователя.</summary>
-    private static async System.Threading.Tasks.Task OfferCrashReportAsync(ApiClient api, string report)
+    private static async Task OfferCrashReportAsync(ApiClient api, string report)
     {
         // Unless the dialog returns true, the method returns without sending anything.
-        if (!await Utils.Ui.ShowDialogAsync<bool>(new PromptDialog
+        if (!await Ui.ShowDialogAsync<bool>(new PromptDialog
             {
                 PromptTitle = "Goji в прошлый раз неожиданно закрылся",
                 Message     = "Отправить отчёт об ошибке в поддержку? В нём только техническое описание сбоя — так мы быстрее его исправим.",
@@ -285,8 +285,8 @@ public class App : Application
             // task, the message is logged and exit continues while the disconnect task is left
             // running.
             var disconnect = engine.DisconnectAsync();
-            if (await System.Threading.Tasks.Task.WhenAny(disconnect, System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(10))) != disconnect)
-                Services.VpnEngine.Log("Выход: туннель не остановился за 10 с — выходим принудительно");
+            if (await Task.WhenAny(disconnect, Task.Delay(TimeSpan.FromSeconds(10))) != disconnect)
+                VpnEngine.Log("Выход: туннель не остановился за 10 с — выходим принудительно");
         }
         catch { }
         // The tray is disposed only after the tunnel stop has finished or timed out, so the icon

@@ -28,8 +28,8 @@ public static class Program
         try
         {
             Console.Error.WriteLine(ex);
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(CrashReporter.FilePath)!);
-            System.IO.File.AppendAllText(CrashReporter.FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {ex}\n\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(CrashReporter.FilePath)!);
+            File.AppendAllText(CrashReporter.FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {ex}\n\n");
         }
         catch { /* сбой записи отчёта не должен ронять приложение дальше */ }
     }

@@ -275,19 +275,19 @@ public sealed partial class ConnectViewModel : ObservableObject
             result = Loc.T("VPN не подключён: IP-адрес и DNS-запросы идут напрямую через провайдера");
         else
         {
-            string? first = null;
+            string? proxyProtocol = null;
             try
             {
                 var outbound = JsonNode.Parse(File.ReadAllText(VpnEngine.ConfigPath))?["outbounds"]?[0];
-                first = (string?)outbound?["tag"] == "direct" ? null : (string?)outbound?["protocol"];
+                proxyProtocol = (string?)outbound?["tag"] == "direct" ? null : (string?)outbound?["protocol"];
             }
             catch { }
             bool tun = NetworkInterface.GetAllNetworkInterfaces().Any(n =>
                 n.OperationalStatus == OperationalStatus.Up &&
                 (n.NetworkInterfaceType == NetworkInterfaceType.Tunnel || n.Name.Contains("tun", StringComparison.OrdinalIgnoreCase)));
-            result = first == null ? Loc.T("Утечка: конфигурация ядра направляет трафик мимо VPN")
+            result = proxyProtocol == null ? Loc.T("Утечка: конфигурация ядра направляет трафик мимо VPN")
                 : !tun ? Loc.T("Возможна утечка: туннельный интерфейс (TUN) не найден, трафик других программ идёт мимо VPN")
-                : Loc.T("Утечек не найдено: ядро работает, трафик идёт через туннель") + $" ({first})";
+                : Loc.T("Утечек не найдено: ядро работает, трафик идёт через туннель") + $" ({proxyProtocol})";
         }
         TrialNotice = Loc.T("Проверка утечек") + ": " + result;
     }

@@ -22,7 +22,7 @@ public sealed partial class PlansViewModel : ObservableObject
     private readonly SubscriptionRepository _subRepo;
     private bool _devicesLoaded;
     private int _deviceLimit;
-    private Task _loading = Task.CompletedTask;
+    private Task _accountLoad = Task.CompletedTask;
 
     public IReadOnlyList<OptionItem> Sections { get; } =
         [new(Loc.T("Устройства")), new(Loc.T("Друзья")), new(Loc.T("Новости"))];
@@ -65,7 +65,7 @@ public sealed partial class PlansViewModel : ObservableObject
             UpdateBroadcasts();
         if (e.PropertyName != nameof(SubscriptionRepository.Subscription)) return;
         UpdateSubscription();
-        _loading = LoadAccountAsync();
+        _accountLoad = LoadAccountAsync();
     }
 
     private void UpdateSubscription()
@@ -118,7 +118,7 @@ public sealed partial class PlansViewModel : ObservableObject
     private async Task Refresh()
     {
         await _subRepo.RefreshAsync();
-        await _loading;   // новая подписка уже запустила загрузку устройств, приглашений и новостей
+        await _accountLoad;   // новая подписка уже запустила загрузку устройств, приглашений и новостей
     }
 
     [RelayCommand]
@@ -183,7 +183,7 @@ public sealed partial class PlansViewModel : ObservableObject
     /// Открывает адрес в браузере системы.
     internal static void OpenUrl(string url)
     {
-        try { Utils.Ui.OpenInOs(url); }
+        try { Ui.OpenInOs(url); }
         catch (Exception) { /* браузера нет (например, под Xvfb) — ничего не делаем */ }
     }
 }
