@@ -26,29 +26,29 @@ public sealed class AppSettings
     }
 
     private static string FilePath => SecretFile.PathFor("settings.json");
-    private readonly Data _d;
+    private readonly Data _data;
 
     public AppSettings()
     {
-        _d = SecretFile.ReadJson<Data>(FilePath) ?? new();
+        _data = SecretFile.ReadJson<Data>(FilePath) ?? new();
     }
 
-    public bool StartWithSystem { get => _d.StartWithSystem; set { _d.StartWithSystem = value; Save(); } }
-    public bool StartMinimized { get => _d.StartMinimized; set { _d.StartMinimized = value; Save(); } }
-    public bool MinimizeToTray { get => _d.MinimizeToTray; set { _d.MinimizeToTray = value; Save(); } }
-    public FontSizePreset FontSize { get => _d.FontSize; set { _d.FontSize = value; Save(); } }
-    public bool WinterDecor { get => _d.WinterDecor; set { _d.WinterDecor = value; Save(); } }
-    public bool AutoConnectOnLaunch { get => _d.AutoConnectOnLaunch; set { _d.AutoConnectOnLaunch = value; Save(); } }
-    public int ServersSortIndex { get => _d.ServersSortIndex; set { _d.ServersSortIndex = value; Save(); } }
-    public bool LogAutoRotate { get => _d.LogAutoRotate; set { _d.LogAutoRotate = value; Save(); } }
-    public int LogLimitMb { get => _d.LogLimitMb; set { _d.LogLimitMb = value; Save(); } }
-    public int LogIntervalHours { get => _d.LogIntervalHours; set { _d.LogIntervalHours = value; Save(); } }
-    public List<string> BypassSites { get => _d.BypassSites; set { _d.BypassSites = value; Save(); } }
-    public List<string> BypassApps { get => _d.BypassApps; set { _d.BypassApps = value; Save(); } }
+    public bool StartWithSystem { get => _data.StartWithSystem; set { _data.StartWithSystem = value; Save(); } }
+    public bool StartMinimized { get => _data.StartMinimized; set { _data.StartMinimized = value; Save(); } }
+    public bool MinimizeToTray { get => _data.MinimizeToTray; set { _data.MinimizeToTray = value; Save(); } }
+    public FontSizePreset FontSize { get => _data.FontSize; set { _data.FontSize = value; Save(); } }
+    public bool WinterDecor { get => _data.WinterDecor; set { _data.WinterDecor = value; Save(); } }
+    public bool AutoConnectOnLaunch { get => _data.AutoConnectOnLaunch; set { _data.AutoConnectOnLaunch = value; Save(); } }
+    public int ServersSortIndex { get => _data.ServersSortIndex; set { _data.ServersSortIndex = value; Save(); } }
+    public bool LogAutoRotate { get => _data.LogAutoRotate; set { _data.LogAutoRotate = value; Save(); } }
+    public int LogLimitMb { get => _data.LogLimitMb; set { _data.LogLimitMb = value; Save(); } }
+    public int LogIntervalHours { get => _data.LogIntervalHours; set { _data.LogIntervalHours = value; Save(); } }
+    public List<string> BypassSites { get => _data.BypassSites; set { _data.BypassSites = value; Save(); } }
+    public List<string> BypassApps { get => _data.BypassApps; set { _data.BypassApps = value; Save(); } }
 
     public void Save()
     {
-        try { SecretFile.WriteJson(FilePath, _d); }
+        try { SecretFile.WriteJson(FilePath, _data); }
         catch { /* настройки не критичны: остаются в памяти */ }
     }
 }

@@ -7,6 +7,7 @@
  * replaces it with one generic localized message, so their exception texts never reach the user.
  */
 using System.Text.Json.Nodes;
+using TorvaRo.Models;
 
 namespace TorvaRo.Services;
 
@@ -16,7 +17,7 @@ public static class NodeLinkParser
 {
     /// <summary>Returns a node built from <paramref name="input"/>, or the reason why the
     /// link could not be read.</summary>
-    public static (TorvaRo.Models.VlessNode? Node, string? Error) Parse(string input)
+    public static (VlessNode? Node, string? Error) Parse(string input)
     {
         string link = input.Trim();
         // Whitespace-only input yields neither a node nor an error, so callers can treat it as
@@ -78,7 +79,7 @@ public static class NodeLinkParser
         if (string.IsNullOrWhiteSpace(host)) return (null, Loc.T("В ссылке нет адреса сервера"));
 
         // Without a remark the name falls back to host and port, e.g. "example.org:443".
-        string name = string.IsNullOrWhiteSpace(remark) ? $"{host}:{port}" : remark!;
+        string name = string.IsNullOrWhiteSpace(remark) ? $"{host}:{port}" : remark;
         // The proxy outbound comes first in the array, ahead of the direct "freedom" outbound;
         // inbounds and routing rules start empty.
         var config = new JsonObject
@@ -94,7 +95,7 @@ public static class NodeLinkParser
 
         // Id is "custom-" plus the first 8 hex characters of a new GUID; it is not checked against
         // existing ids here.
-        var node = new TorvaRo.Models.VlessNode
+        var node = new VlessNode
         {
             Id = "custom-" + Guid.NewGuid().ToString("N")[..8],
             Name = name,
@@ -345,8 +346,8 @@ public static class NodeLinkParser
         else
         {
             // The whole thing is base64, and any remark follows a '#' that was cut already.
-            int remark = rest.IndexOf("#", StringComparison.Ordinal);
-            if (remark >= 0) rest = rest[..remark];
+            int hash = rest.IndexOf("#", StringComparison.Ordinal);
+            if (hash >= 0) rest = rest[..hash];
             int slash = rest.IndexOf('/');
             // Text from the first '/' on is dropped, so only the base64 body is decoded.
             if (slash >= 0) rest = rest[..slash];

@@ -31,7 +31,7 @@ public static class Palettes
     /// </summary>
     public static readonly IReadOnlyList<GojiPalette> All = new[]
     {
-        new GojiPalette("orbit", "Orbit", "Orbit", "Orbit",
+        new GojiPalette(DefaultId, "Orbit", "Orbit", "Orbit",
                         263, 0.53, 27, 0.22, 0.35),
         new GojiPalette("aurora-goji", "Северное сияние", "Northern lights", "北极光",
                         224, 0.30, 26, 0.20, 0.32),

@@ -65,7 +65,7 @@ public sealed class SubscriptionRepository : ObservableObject
         try
         {
             if (!Api.Tokens.IsLoggedIn) return false;
-            var sub = await Api.GetSubscriptionAsync(_service.Hwid.Hwid, _service.Hwid.DeviceName);
+            var sub = await Api.GetSubscriptionAsync(_service.HwidProvider.Hwid, _service.HwidProvider.DeviceName);
             Subscription = sub;
             _subscriptionLoaded = true;
             string? error = null;

@@ -21,9 +21,9 @@ public sealed class SubscriptionService
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
-    public SubscriptionService(HwidProvider hwid) => Hwid = hwid;
+    public SubscriptionService(HwidProvider hwid) => HwidProvider = hwid;
 
-    public HwidProvider Hwid { get; }
+    public HwidProvider HwidProvider { get; }
 
     /// <summary>Скачивает ссылку подписки и разбирает её; ошибки — ApiException с понятным текстом.</summary>
     public async Task<List<VlessNode>> FetchNodesAsync(string url)
@@ -32,8 +32,8 @@ public sealed class SubscriptionService
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.TryAddWithoutValidation("X-Hwid", Hwid.Hwid);
-            request.Headers.TryAddWithoutValidation("X-Device-Name", Hwid.DeviceName);
+            request.Headers.TryAddWithoutValidation("X-Hwid", HwidProvider.Hwid);
+            request.Headers.TryAddWithoutValidation("X-Device-Name", HwidProvider.DeviceName);
             using var response = await Http.SendAsync(request);
             if (!response.IsSuccessStatusCode)
                 throw new ApiException(Loc.T("Не удалось загрузить список серверов") + $" ({(int)response.StatusCode})", (int)response.StatusCode);

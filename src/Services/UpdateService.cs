@@ -25,7 +25,7 @@ public sealed class UpdateService
         try
         {
             var info = await Http.GetFromJsonAsync<UpdateInfo>(new Uri(ApiClient.DefaultBaseAddress, "api/update"), ApiClient.Json);
-            return info != null && System.Version.TryParse(info.Version, out var v) && v > CurrentVersion ? info : null;
+            return info != null && Version.TryParse(info.Version, out var v) && v > CurrentVersion ? info : null;
         }
         catch { return null; }   // нет сети, нет адреса, не тот ответ — просто нет обновления
     }
