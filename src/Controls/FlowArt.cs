@@ -17,9 +17,6 @@ public sealed partial class FlowArt : Control
 {
     public static readonly StyledProperty<IBrush?> InkProperty =
         AvaloniaProperty.Register<FlowArt, IBrush?>(nameof(Ink));
-    /// <summary>
-    /// Halo defaults to false.
-    /// </summary>
     public static readonly StyledProperty<bool> HaloProperty =
         AvaloniaProperty.Register<FlowArt, bool>(nameof(Halo));
 

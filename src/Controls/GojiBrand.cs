@@ -28,10 +28,10 @@ public sealed class GojiBrand : Image
     // The winter variant is nudged up.
     private void Refresh()
     {
-        var w = WinterOverlay.IsActive();
-        Source = w ? Winter.Value : Regular.Value;
+        var isWinter = WinterOverlay.IsActive();
+        Source = isWinter ? Winter.Value : Regular.Value;
         // A render transform shifts only the drawing, so surrounding layout keeps its space.
-        RenderTransform = new TranslateTransform(0, w ? -4 : 0);
+        RenderTransform = new TranslateTransform(0, isWinter ? -4 : 0);
     }
 
     public GojiBrand()

@@ -46,11 +46,11 @@ public sealed class PingBar : Control
         AffectsRender<PingBar>(PingMsProperty, MarkerBrushProperty, BarHeightProperty);
     }
 
-    protected override Size MeasureOverride(Size a)
+    protected override Size MeasureOverride(Size availableSize)
     {
         // With unlimited width the bar asks for 96 px. The height is BarHeight plus 8, so the
         // default of 6 asks for 14 and leaves 4 px above and below the zones.
-        return new Size(double.IsInfinity(a.Width) ? 96 : a.Width, BarHeight + 8);
+        return new Size(double.IsInfinity(availableSize.Width) ? 96 : availableSize.Width, BarHeight + 8);
     }
 
     public override void Render(DrawingContext dc)

@@ -30,9 +30,9 @@ public sealed class SantaHat : Control
     private void Apply()
     {
         // Width 62 gives Height 62 * 104 / 120 = 53.73. Inactive gives 0 for both.
-        double h = WinterOverlay.IsActive() ? 62 : 0;
-        Width = h;
-        Height = h * 104 / 120;   // 120:104 source aspect
+        double width = WinterOverlay.IsActive() ? 62 : 0;
+        Width = width;
+        Height = width * 104 / 120;   // 120:104 source aspect
         InvalidateVisual();
     }
 

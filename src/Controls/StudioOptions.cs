@@ -21,7 +21,7 @@ namespace TorvaRo.Controls;
 /// меняются детали оформления, выбор сразу сохраняется.</summary>
 public sealed class StudioOptions : StackPanel
 {
-    private static readonly string FileName = SecretFile.PathFor("flow-design.json");
+    private static readonly string FilePath = SecretFile.PathFor("flow-design.json");
 
     // Первый элемент каждой строки — заголовок, дальше идут варианты.
     private static readonly string[][] Options =
@@ -50,15 +50,15 @@ public sealed class StudioOptions : StackPanel
         {
             // A missing file deserializes "[]", which fails both length checks below, so the
             // defaults stay.
-            var saved = JsonSerializer.Deserialize<int[]>(SecretFile.Read(FileName) ?? "[]");
+            var saved = JsonSerializer.Deserialize<int[]>(SecretFile.Read(FilePath) ?? "[]");
             if (saved != null && saved.Length == Options.Length + 1)
             {
                 // Прозрачность хранится отдельным последним числом, чтобы
                 // старые файлы без этого числа продолжали читаться.
-                transparency = Math.Clamp(saved[6], 0, 85);
+                transparency = Math.Clamp(saved[Options.Length], 0, 85);
                 // Example: [0,1,0,0,3,3,90] sets transparency to 85 and leaves [0,1,0,0,3,3] for
                 // the index check. The transparency is kept even if that check then fails.
-                saved = saved[..6];
+                saved = saved[..Options.Length];
             }
             if (saved?.Length == Options.Length
                 && saved.Select((v, i) => v >= 0 && v < Options[i].Length - 1).All(v => v))
@@ -76,11 +76,11 @@ public sealed class StudioOptions : StackPanel
     private static void Apply()
     {
         // Диагональный градиент от первого цвета ко второму.
-        static LinearGradientBrush Fade(string dark, string light) => new()
+        static LinearGradientBrush Fade(string start, string end) => new()
         {
             StartPoint = RelativePoint.TopLeft,
             EndPoint = RelativePoint.BottomRight,
-            GradientStops = [new GradientStop(Color.Parse(dark), 0), new GradientStop(Color.Parse(light), 1)]
+            GradientStops = [new GradientStop(Color.Parse(start), 0), new GradientStop(Color.Parse(end), 1)]
         };
         // Every key is overwritten on each call, so controls bound to these resources restyle
         // without being rebuilt.
@@ -113,11 +113,11 @@ public sealed class StudioOptions : StackPanel
                 _ => Fade(dark ? "#1E3039" : "#FFFFFF", dark ? "#1E3039" : "#FFFFFF"),
             };
         // The same corner value is published both as a plain double and as a CornerRadius.
-        res["FlowPanelRadius"] = (double)FlowDesign.Corners[values[1]];
+        res["FlowPanelRadius"] = FlowDesign.Corners[values[1]];
         res["FlowRadius"] = new CornerRadius(FlowDesign.Corners[values[1]]);
         // Variant 2 gives a 184×74 button; variants 0 and 1 keep it 98×98.
-        res["PowerWidth"] = values[2] == 2 ? 184.0 : 98.0;
-        res["PowerHeight"] = values[2] == 2 ? 74.0 : 98.0;
+        res["PowerWidth"] = values[2] == 2 ? (double)FlowDesign.Pill : FlowDesign.Power;
+        res["PowerHeight"] = values[2] == 2 ? (double)FlowDesign.ShortSide : FlowDesign.Power;
         res["FlowHaloVisible"] = !Reduced && values[2] == 0;
         res["FlowWavesOpacity"] = Reduced ? 0.18 : 1.0;
         res["FlowSky"] = values[4] == 3 ? new SolidColorBrush(tone.Primary)
@@ -163,7 +163,7 @@ public sealed class StudioOptions : StackPanel
                 {
                     // Appending transparency produces the seven-number layout that Init reads
                     // back.
-                    SecretFile.Write(FileName, JsonSerializer.Serialize(values.Append(transparency).ToArray()));
+                    SecretFile.Write(FilePath, JsonSerializer.Serialize(values.Append(transparency).ToArray()));
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* выбранного варианта просто не будет после перезапуска */ }
             };
@@ -172,21 +172,21 @@ public sealed class StudioOptions : StackPanel
             Children.Add(row);
         }
         // Верхняя граница в 85 % оставляет панели видимыми.
-        var alpha = new Slider { Minimum = 0, Maximum = 85, Value = transparency, TickFrequency = 5, IsSnapToTickEnabled = true };
+        var transparencySlider = new Slider { Minimum = 0, Maximum = 85, Value = transparency, TickFrequency = 5, IsSnapToTickEnabled = true };
         var label = new TextBlock { Text = Loc.T("Прозрачность панелей") + $" · {transparency}%" };
-        alpha.ValueChanged += (_, _) =>
+        transparencySlider.ValueChanged += (_, _) =>
         {
             // Snapping uses steps of 5; rounding guards against fractional slider values.
-            int value = (int)Math.Round(alpha.Value);
+            int value = (int)Math.Round(transparencySlider.Value);
             // Skips the restyle and write when the value did not change.
             if (value == transparency) return;
             transparency = value;
             label.Text = Loc.T("Прозрачность панелей") + $" · {value}%";
             Apply();
-            try { SecretFile.Write(FileName, JsonSerializer.Serialize(values.Append(value).ToArray())); }
+            try { SecretFile.Write(FilePath, JsonSerializer.Serialize(values.Append(value).ToArray())); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* значение будет видно только до перезапуска */ }
         };
         Children.Add(label);
-        Children.Add(alpha);
+        Children.Add(transparencySlider);
     }
 }

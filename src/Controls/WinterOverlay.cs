@@ -172,7 +172,7 @@ public sealed class WinterOverlay : Control
         DecorChanged?.Invoke();
     }
 
-    /// <summary>Accessibility "Reduce motion" changed — re-evaluate animation.</summary>
+    /// <summary>Appearance options changed (StudioOptions.Reduced) — re-evaluate animation.</summary>
     internal static void RefreshMotion()
     {
         DecorChanged?.Invoke();
@@ -201,7 +201,7 @@ public sealed class WinterOverlay : Control
         // shows a frozen frame while IsActive() holds and StudioOptions.Reduced is false.
         if (!StudioOptions.Reduced && IsActive()
             && _window is { IsVisible: true, IsActive: true,
-                            WindowState: not Avalonia.Controls.WindowState.Minimized })
+                            WindowState: not WindowState.Minimized })
         {
             Start();
         }
@@ -349,16 +349,16 @@ public sealed class WinterOverlay : Control
                + 22.0 * Math.Sin(t * 0.043) * Math.Sin(t * 0.097);
     }
 
-    private double StrandSway(Strand d, double t)
+    private double StrandSway(Strand strand, double t)
     {
         // The weights 0.62 + 0.26 + 0.12 add up to 1, so the result never exceeds ±A.
-        return d.A * (
-            0.62 * Math.Sin(0.98175 * t + d.P1)
-            + 0.26 * Math.Sin(2.32711 * t + d.P2)
-            + 0.12 * Math.Sin(0.54636 * t + d.P3));
+        return strand.A * (
+            0.62 * Math.Sin(0.98175 * t + strand.P1)
+            + 0.26 * Math.Sin(2.32711 * t + strand.P2)
+            + 0.12 * Math.Sin(0.54636 * t + strand.P3));
     }
 
-    private static double Qp(double t, double a, double c, double b)
+    private static double QuadraticBezier(double t, double a, double c, double b)
     {
         // Quadratic Bézier in one axis. With a = 0, c = 27, b = 0 and t = 0.5 it gives 0.5·27 =
         // 13.5, the sag at the middle of the wire.
@@ -368,29 +368,29 @@ public sealed class WinterOverlay : Control
 
     private void UpdateGarlands(double dt, double t)
     {
-        foreach (var d in _strands)
+        foreach (var strand in _strands)
         {
             // Must use the same 2.2 factor as Render so the bulb positions used for velocity match
             // the drawn wire.
-            double sway = StrandSway(d, t) * 2.2;
+            double sway = StrandSway(strand, t) * 2.2;
 
-            foreach (var x in d.Bulbs)
+            foreach (var bulb in strand.Bulbs)
             {
-                double px = Qp(x.T, d.X0, d.Cx + sway, d.X2);
+                double px = QuadraticBezier(bulb.T, strand.X0, strand.Cx + sway, strand.X2);
 
                 double v = 0.0;
                 // Velocity is measured in px/s from horizontal motion only; the vertical drop that
                 // Render adds doesn't affect tilt.
-                if (x.Init && dt > 0) v = (px - x.Px) / dt;
-                x.Px = px; x.Init = true;
+                if (bulb.Init && dt > 0) v = (px - bulb.Px) / dt;
+                bulb.Px = px; bulb.Init = true;
 
                 // A bulb leans against its motion, capped at ±11°. For example, v = 20 px/s gives
                 // -7.6°, plus a wobble of up to ±1.1°.
                 double target = Math.Max(-11.0, Math.Min(11.0, -v * 0.38))
-                                + 1.1 * Math.Sin(t * x.Wf * Tau + x.Pp);
+                                + 1.1 * Math.Sin(t * bulb.Wf * Tau + bulb.Pp);
                 // Exponential approach toward the target. With dt = 0.033 and Resp = 1, each tick
                 // closes about 10% of the gap.
-                x.Tilt += (target - x.Tilt) * Math.Min(1.0, dt * x.Resp * 3.0);
+                bulb.Tilt += (target - bulb.Tilt) * Math.Min(1.0, dt * bulb.Resp * 3.0);
             }
         }
     }
@@ -432,7 +432,7 @@ public sealed class WinterOverlay : Control
     private static bool IsLightTheme()
     {
         // Without an application or a solid BgSolidBrush resource, the theme counts as dark.
-        var app = Avalonia.Application.Current;
+        var app = Application.Current;
         if (app is not null &&
             app.TryFindResource("BgSolidBrush", out var v) && v is ISolidColorBrush b)
             return (0.299 * b.Color.R + 0.587 * b.Color.G + 0.114 * b.Color.B) / 255.0 > 0.5;
@@ -454,38 +454,38 @@ public sealed class WinterOverlay : Control
         EnsureSprites(snowColor);
 
         // Wire: a sagging quadratic curve with the bulbs hanging from it.
-        foreach (var d in _strands)
+        foreach (var strand in _strands)
         {
-            double sway = StrandSway(d, _t) * 2.2;
+            double sway = StrandSway(strand, _t) * 2.2;
             // A slow vertical bob of ±3 px applied only here, not in UpdateGarlands.
-            double drop = 3.0 * Math.Sin(0.75701 * _t + d.P2);
+            double drop = 3.0 * Math.Sin(0.75701 * _t + strand.P2);
 
             var geom = new StreamGeometry();
             using (var gc = geom.Open())
             {
-                gc.BeginFigure(new Point(d.X0, d.Y0), false);
-                gc.QuadraticBezierTo(new Point(d.Cx + sway, d.Cy + drop), new Point(d.X2, d.Y2));
+                gc.BeginFigure(new Point(strand.X0, strand.Y0), false);
+                gc.QuadraticBezierTo(new Point(strand.Cx + sway, strand.Cy + drop), new Point(strand.X2, strand.Y2));
                 gc.EndFigure(false);
             }
             dc.DrawGeometry(null, new Pen(Wire, 1.6), geom);
 
-            foreach (var x in d.Bulbs)
+            foreach (var bulb in strand.Bulbs)
             {
-                double px = Qp(x.T, d.X0, d.Cx + sway, d.X2);
-                double py = Qp(x.T, d.Y0, d.Cy + drop, d.Y2);
-                double cx = d.Sc;
-                double tiltRad = x.Tilt * Math.PI / 180.0;
+                double px = QuadraticBezier(bulb.T, strand.X0, strand.Cx + sway, strand.X2);
+                double py = QuadraticBezier(bulb.T, strand.Y0, strand.Cy + drop, strand.Y2);
+                double scale = strand.Sc;
+                double tiltRad = bulb.Tilt * Math.PI / 180.0;
 
                 // Bulb parts below are drawn in local coordinates with the hanging point at the
                 // origin: stem 0–3.4, socket 3–10.4 and glass 10–25.2 px down.
-                var m = Matrix.CreateScale(cx, cx)
+                var m = Matrix.CreateScale(scale, scale)
                         * Matrix.CreateRotation(tiltRad)
                         * Matrix.CreateTranslation(px, py);
 
                 using var t = dc.PushTransform(m);
 
                 // A glow of radius 21 centred at y = 17, the widest point of the glass outline.
-                dc.DrawEllipse(Glow(x.ColorIdx), null, new Point(0, 17), 21, 21);
+                dc.DrawEllipse(Glow(bulb.ColorIdx), null, new Point(0, 17), 21, 21);
                 dc.DrawRectangle(Socket, null, new Rect(-3.6, 3.0, 7.2, 7.4), 2, 2);
                 dc.DrawLine(new Pen(Stem, 1.8), new Point(0, 0), new Point(0, 3.4));
                 dc.DrawLine(new Pen(Socket, 0.8), new Point(-3.6, 4.8), new Point(3.6, 4.8));
@@ -493,7 +493,7 @@ public sealed class WinterOverlay : Control
 
                 // A new glass geometry and outline pen are built for every bulb on every frame;
                 // only the fill brushes are cached.
-                dc.DrawGeometry(Glass(x.ColorIdx), new Pen(new SolidColorBrush(Color.Parse("#4d000000"), 1.0), 0.7), GlassGeom());
+                dc.DrawGeometry(Glass(bulb.ColorIdx), new Pen(new SolidColorBrush(Color.Parse("#4d000000"), 1.0), 0.7), GlassGeom());
                 dc.DrawEllipse(GlassCore, null, new Point(0, 17.4), 3.4, 5.0);
                 dc.DrawLine(new Pen(Filament, 0.9), new Point(-1.8, 14.5), new Point(0, 19));
                 dc.DrawLine(new Pen(Filament, 0.9), new Point(0, 19), new Point(1.8, 14.5));
@@ -510,11 +510,10 @@ public sealed class WinterOverlay : Control
             double y = p.Y;
             double size = p.Size;
             var sprite = p.Front ? _frontSprites[p.Spr] : _backSprites[p.Spr];
-            double rotRad = p.Rot;
 
             var m = Matrix.CreateTranslation(x - size / 2, y - size / 2)
                     * Matrix.CreateTranslation(-x, -y)
-                    * Matrix.CreateRotation(rotRad)
+                    * Matrix.CreateRotation(p.Rot)
                     * Matrix.CreateTranslation(x, y);
 
             using var t = dc.PushTransform(m);
@@ -561,13 +560,13 @@ public sealed class WinterOverlay : Control
             double r = px / 2.0;            // arm length to outer tip, on screen
             var core = new Pen(new SolidColorBrush(Color.FromArgb(0xf2, color.R, color.G, color.B)),
                 Math.Max(0.7, px * 0.05));
-            var soft_pen = new Pen(new SolidColorBrush(Color.FromArgb(0x46, color.R, color.G, color.B)),
+            var softPen = new Pen(new SolidColorBrush(Color.FromArgb(0x46, color.R, color.G, color.B)),
                 Math.Max(1.4, px * 0.14));
             void Arm()
             {
                 if (variant == 0)       // scissors: tip · fork · splits
                 {
-                    if (soft) dc.DrawLine(soft_pen, new Point(0, 0), new Point(0, -r));
+                    if (soft) dc.DrawLine(softPen, new Point(0, 0), new Point(0, -r));
                     dc.DrawLine(core, new Point(0, 0), new Point(0, -r));
                     // Each row gives a branch start as a fraction of r down the arm and a branch
                     // length as a fraction of r. Branches get shorter toward the tip: 0.42r,
@@ -581,8 +580,8 @@ public sealed class WinterOverlay : Control
                         {
                             // The direction (±0.5, -0.87) points each branch 30° off the arm axis,
                             // toward the tip.
-                            dc.DrawLine(soft_pen, new Point(0, f), new Point(end * 0.5, f - end * 0.87));
-                            dc.DrawLine(soft_pen, new Point(0, f), new Point(-end * 0.5, f - end * 0.87));
+                            dc.DrawLine(softPen, new Point(0, f), new Point(end * 0.5, f - end * 0.87));
+                            dc.DrawLine(softPen, new Point(0, f), new Point(-end * 0.5, f - end * 0.87));
                         }
                         dc.DrawLine(core, new Point(0, f), new Point(end * 0.5, f - end * 0.87));
                         dc.DrawLine(core, new Point(0, f), new Point(-end * 0.5, f - end * 0.87));
@@ -593,14 +592,14 @@ public sealed class WinterOverlay : Control
                 else if (variant == 1)  // hex: three rings (r, 0.62r, 0.30r) on a 6-gon each
                 {
                     foreach (double k in new[] { 1.0, 0.62, 0.30 })
-                        for (int j2 = 0; j2 < 6; j2++)
+                        for (int side = 0; side < 6; side++)
                         {
-                            double a = j2 * Math.PI / 3, b = (j2 + 1) * Math.PI / 3;
+                            double a = side * Math.PI / 3, b = (side + 1) * Math.PI / 3;
                             dc.DrawLine(core,
                                 new Point(Math.Cos(a) * r * k, Math.Sin(a) * r * k),
                                 new Point(Math.Cos(b) * r * k, Math.Sin(b) * r * k));
                         }
-                    if (soft) dc.DrawLine(soft_pen, new Point(0, 0), new Point(0, -r));
+                    if (soft) dc.DrawLine(softPen, new Point(0, 0), new Point(0, -r));
                     dc.DrawLine(core, new Point(0, 0), new Point(0, -r));
                 }
                 else                    // plain line with V-forks
@@ -658,7 +657,7 @@ public sealed class WinterOverlay : Control
         return b;
     }
 
-    private static Avalonia.Media.Geometry GlassGeom()
+    private static Geometry GlassGeom()
     {
         var geom = new StreamGeometry();
         using (var gc = geom.Open())
