@@ -2,9 +2,6 @@
  * Builds the view from its markup; everything else happens through reflection bindings.
  */
 using Avalonia.Controls;
-using TorvaRo.Controls;
-using TorvaRo.Services;
-using TorvaRo.ViewModels;
 
 namespace TorvaRo.Views;
 

@@ -10,8 +10,8 @@ namespace TorvaRo.Views;
 
 public partial class MainWindow : Window
 {
-    public System.Action? HotkeyPressed { get; set; }
-    internal event System.Action? MiniRequested;
+    public Action? HotkeyPressed { get; set; }
+    internal event Action? MiniRequested;
     internal void ToggleMini() => MiniRequested?.Invoke();
 
     public MainWindow()

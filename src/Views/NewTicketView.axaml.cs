@@ -1,10 +1,7 @@
 /*
  * Code-behind that only loads the paired markup; all behavior comes through data-context bindings.
  */
-using Avalonia;
 using Avalonia.Controls;
-using TorvaRo.Controls;
-using TorvaRo.ViewModels;
 
 namespace TorvaRo.Views;
 

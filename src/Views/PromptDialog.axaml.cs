@@ -48,7 +48,7 @@ public sealed partial class PromptDialog : Window
         set => Input.Text = value;
     }
 
-    private void OnPrimary(object? sender, RoutedEventArgs e) => Close(ShowInput ? InputText ?? "" : (object)true);
+    private void OnPrimary(object? sender, RoutedEventArgs e) => Close(ShowInput ? InputText ?? "" : true);
 
-    private void OnCancel(object? sender, RoutedEventArgs e) => Close(ShowInput ? null : (object)false);
+    private void OnCancel(object? sender, RoutedEventArgs e) => Close(ShowInput ? null : false);
 }

@@ -5,8 +5,7 @@
  * path, and detaching restores the full layout.
  */
 using Avalonia.Controls;
-using Avalonia.Styling;
-using TorvaRo.Controls;
+using Avalonia.Interactivity;
 using TorvaRo.ViewModels;
 using Avalonia.Input;
 
@@ -43,7 +42,7 @@ public partial class ShellView : UserControl
             host = null;
         };
     }
-    private void OnMini(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => SwitchMode();
+    private void OnMini(object? sender, RoutedEventArgs e) => SwitchMode();
     private void SwitchMode()
     {
         if (host == null)
@@ -67,7 +66,7 @@ public partial class ShellView : UserControl
         host.Width = compact ? 340 : 1050;
         host.Height = compact ? 330 : 660;
     }
-    private void OnTabClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnTabClick(object? sender, RoutedEventArgs e)
     {
         // Tag "2" selects index 2, and a missing or non-numeric tag leaves the tab unchanged.
         if (DataContext is ShellViewModel vm && sender is Control b && b.Tag is string s && int.TryParse(s, out var i))

@@ -10,22 +10,22 @@ namespace TorvaRo.Views;
 
 public partial class SupportWindow : Window
 {
-    private static SupportWindow? _open;
+    private static SupportWindow? _openWindow;
 
     public SupportWindow() => InitializeComponent();
 
     public static void Open(ApiClient api, Func<string?>? subscriptionIdSource)
     {
-        if (_open != null)
+        if (_openWindow != null)
         {
-            _open.Activate();
+            _openWindow.Activate();
             return;
         }
         var nav = new SupportNavigator(api, subscriptionIdSource);
-        _open = new SupportWindow { DataContext = nav };
-        nav.Storage = _open.StorageProvider;
-        _open.Closed += (_, _) => _open = null;
+        _openWindow = new SupportWindow { DataContext = nav };
+        nav.Storage = _openWindow.StorageProvider;
+        _openWindow.Closed += (_, _) => _openWindow = null;
         nav.ShowList();
-        _open.Show();
+        _openWindow.Show();
     }
 }
