@@ -51,36 +51,36 @@ public static class SupportEndpoints
         var tickets = new Dictionary<long, List<Ticket>>();   // account id -> its tickets
         long nextId = 0;
 
-        List<Ticket> Of(Account a) => tickets.TryGetValue(a.Id, out var list) ? list : tickets[a.Id] = [];
+        List<Ticket> TicketsOf(Account a) => tickets.TryGetValue(a.Id, out var list) ? list : tickets[a.Id] = [];
         Message Msg(string text, bool isEvent, bool mine, string? sender = null, List<Attachment>? files = null) =>
             new(++nextId, text, isEvent, mine, sender, files ?? [], DateTime.UtcNow);
 
         app.MapGet("/support/tickets", (HttpContext ctx, string? status, int? page, int? pageSize) => state.WithAccount(ctx, a =>
         {
             int p = Math.Max(page ?? 1, 1), size = Math.Clamp(pageSize ?? 20, 1, 100);
-            var all = Of(a).Where(t => t.IsClosed == (status == "closed")).OrderByDescending(t => t.Messages[^1].CreatedAt).ToList();
+            var all = TicketsOf(a).Where(t => t.IsClosed == (status == "closed")).OrderByDescending(t => t.Messages[^1].CreatedAt).ToList();
             return Results.Json(new { items = all.Skip((p - 1) * size).Take(size).Select(Dto).ToList(), hasMore = all.Count > p * size });
         }));
 
         app.MapGet("/support/tickets/active", (HttpContext ctx) =>
-            state.WithAccount(ctx, a => Results.Json(Of(a).Where(t => !t.IsClosed).Select(Dto).ToList())));
+            state.WithAccount(ctx, a => Results.Json(TicketsOf(a).Where(t => !t.IsClosed).Select(Dto).ToList())));
 
         app.MapPost("/support/tickets", (HttpContext ctx, NewTicket body) => state.WithAccount(ctx, a =>
         {
             if (string.IsNullOrWhiteSpace(body.Message)) return Error("Напишите сообщение");
-            if (Of(a).Any(t => !t.IsClosed)) return Error("Уже есть активное обращение", 409);
+            if (TicketsOf(a).Any(t => !t.IsClosed)) return Error("Уже есть активное обращение", 409);
             var queue = Queues.FirstOrDefault(q => q.Id == body.QueueId);
             var t = new Ticket { Id = ++nextId, QueueId = queue?.Id, SubscriptionId = body.SubscriptionId, Unread = 1 };
             t.Title = string.IsNullOrWhiteSpace(body.Subject) ? $"{queue?.Name ?? "Обращение"} №{t.Id}" : body.Subject.Trim();
             t.Messages.Add(Msg(body.Message.Trim(), false, true));
             t.Messages.Add(Msg("Здравствуйте! Мы получили обращение и ответим в ближайшее время.", false, false, "Поддержка"));
-            Of(a).Add(t);
+            TicketsOf(a).Add(t);
             return Results.Json(Dto(t));
         }));
 
         app.MapGet("/support/tickets/{id:long}/messages", (HttpContext ctx, long id) => state.WithAccount(ctx, a =>
         {
-            if (Of(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
+            if (TicketsOf(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
             t.Unread = 0;
             return Results.Json(t.Messages.ToList());
         }));
@@ -92,7 +92,7 @@ public static class SupportEndpoints
             var files = form?.Files.Select(f => new Attachment(f.FileName, f.Length)).ToList() ?? [];
             return state.WithAccount(ctx, a =>
             {
-                if (Of(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
+                if (TicketsOf(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
                 if (t.IsClosed) return Error("Обращение закрыто");
                 if (text.Length == 0 && files.Count == 0) return Error("Пустое сообщение");
                 var m = Msg(text, false, true, null, files);
@@ -103,7 +103,7 @@ public static class SupportEndpoints
 
         app.MapPost("/support/tickets/{id:long}/close", (HttpContext ctx, long id) => state.WithAccount(ctx, a =>
         {
-            if (Of(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
+            if (TicketsOf(a).FirstOrDefault(t => t.Id == id) is not { } t) return Error("Обращение не найдено", 404);
             t.IsClosed = true;
             t.Messages.Add(Msg("Обращение закрыто", true, false));
             return Results.Json(Dto(t));

@@ -2,8 +2,6 @@
  * Stand-in for the update info: GET /api/update answers the latest app version, taken from the
  * BELLATOR_LATEST_VERSION environment variable (1.0.0 when unset, i.e. the version the client has).
  */
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
 
 namespace TorvaRo.Stubs.Backend;
 

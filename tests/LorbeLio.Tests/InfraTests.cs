@@ -17,19 +17,19 @@ namespace TorvaRo.Tests;
 
 public class InfraTests
 {
-    private static object? Run(Avalonia.Data.Converters.IValueConverter c, object? v, object? p) =>
+    private static object? ConvertWith(Avalonia.Data.Converters.IValueConverter c, object? v, object? p) =>
         c.Convert(v, typeof(bool), p, CultureInfo.InvariantCulture);
 
     [Fact]
     public void Converters()
     {
-        Assert.Equal(true, Run(Conv.IntEquals, 2, "2"));
-        Assert.Equal(false, Run(Conv.IntEquals, 1, "2"));
-        Assert.Equal(true, Run(Conv.StringIn, "issue", "ok issue,switch"));
-        Assert.Equal(true, Run(Conv.StringIn, "switch", "ok|switch"));
-        Assert.Equal(false, Run(Conv.StringIn, "iss", "issue"));
-        Assert.Equal(true, Run(Conv.NonZero, 3, null));
-        Assert.Equal(true, Run(Conv.IsZero, 0, null));
+        Assert.Equal(true, ConvertWith(Conv.IntEquals, 2, "2"));
+        Assert.Equal(false, ConvertWith(Conv.IntEquals, 1, "2"));
+        Assert.Equal(true, ConvertWith(Conv.StringIn, "issue", "ok issue,switch"));
+        Assert.Equal(true, ConvertWith(Conv.StringIn, "switch", "ok|switch"));
+        Assert.Equal(false, ConvertWith(Conv.StringIn, "iss", "issue"));
+        Assert.Equal(true, ConvertWith(Conv.NonZero, 3, null));
+        Assert.Equal(true, ConvertWith(Conv.IsZero, 0, null));
     }
 
     // On the UI thread, where the language picker switches it: what follows the language touches views.

@@ -33,22 +33,22 @@ public class SettingsTests(BackendFixture fixture)
         Assert.Equal(2, shown.Count);
 
         var updates = 0;
-        var u = new UpdateNotifier();
-        u.NotificationRequested += (_, _) => updates++;
-        u.Check(new UpdateInfo("9.9." + run, null, null));
-        u.Check(new UpdateInfo("9.9." + run, null, null));
+        var updateNotifier = new UpdateNotifier();
+        updateNotifier.NotificationRequested += (_, _) => updates++;
+        updateNotifier.Check(new UpdateInfo("9.9." + run, null, null));
+        updateNotifier.Check(new UpdateInfo("9.9." + run, null, null));
         Assert.Equal(1, updates);
 
         var subs = new List<string>();
         var sid = Random.Shared.NextInt64();
-        var s = new SubscriptionNotifier();
-        s.NotificationRequested += (t, _) => subs.Add(t);
-        s.Check(new SubscriptionInfo { Id = sid, IsActive = false });                                        // never paid
-        s.Check(new SubscriptionInfo { Id = sid, IsActive = true, ExpiresAt = DateTime.UtcNow.AddDays(20) });  // far away
+        var subNotifier = new SubscriptionNotifier();
+        subNotifier.NotificationRequested += (t, _) => subs.Add(t);
+        subNotifier.Check(new SubscriptionInfo { Id = sid, IsActive = false });                                        // never paid
+        subNotifier.Check(new SubscriptionInfo { Id = sid, IsActive = true, ExpiresAt = DateTime.UtcNow.AddDays(20) });  // far away
         var soon = DateTime.UtcNow.AddDays(2);
-        s.Check(new SubscriptionInfo { Id = sid, IsActive = true, ExpiresAt = soon, DaysLeft = 2 });
+        subNotifier.Check(new SubscriptionInfo { Id = sid, IsActive = true, ExpiresAt = soon, DaysLeft = 2 });
         new SubscriptionNotifier().Check(new SubscriptionInfo { Id = sid, IsActive = true, ExpiresAt = soon, DaysLeft = 2 });
-        s.Check(new SubscriptionInfo { Id = sid, IsActive = false, ExpiresAt = soon.AddDays(-3) });
+        subNotifier.Check(new SubscriptionInfo { Id = sid, IsActive = false, ExpiresAt = soon.AddDays(-3) });
         Assert.Equal(2, subs.Count);
     }
 
@@ -101,15 +101,15 @@ public class SettingsTests(BackendFixture fixture)
 
         var window = new Window { Content = new SettingsView { DataContext = vm } };
         window.Show();
-        var remove = window.GetVisualDescendants().OfType<Button>()
+        var removeSite = window.GetVisualDescendants().OfType<Button>()
             .First(b => b.CommandParameter is BypassSiteItem { Site: "ru" });
-        remove.Command!.Execute(remove.CommandParameter);
+        removeSite.Command!.Execute(removeSite.CommandParameter);
         Assert.DoesNotContain("ru", vpn.BypassSites);
         Assert.DoesNotContain("ru", new AppSettings().BypassSites);   // saved
         window.UpdateLayout();                                         // the lists were rebuilt
 
-        var app = window.GetVisualDescendants().OfType<Button>().First(b => "Telegram".Equals(b.CommandParameter));
-        app.Command!.Execute(app.CommandParameter);
+        var removeApp = window.GetVisualDescendants().OfType<Button>().First(b => "Telegram".Equals(b.CommandParameter));
+        removeApp.Command!.Execute(removeApp.CommandParameter);
         Assert.Empty(vpn.BypassApps);
         Assert.Equal(24, window.GetVisualDescendants().OfType<Border>().Count(b => b.Classes.Contains("hour")));
         window.Close();
@@ -121,9 +121,9 @@ public class SettingsTests(BackendFixture fixture)
         var dir = Directory.CreateTempSubdirectory("logs-").FullName;
         for (int i = 0; i < 3; i++)
         {
-            var a = Path.Combine(dir, $"xray-2026010{i}.log.gz");
-            File.WriteAllBytes(a, new byte[600 * 1024]);
-            File.SetLastWriteTimeUtc(a, DateTime.UtcNow.AddDays(i - 10));
+            var archive = Path.Combine(dir, $"xray-2026010{i}.log.gz");
+            File.WriteAllBytes(archive, new byte[600 * 1024]);
+            File.SetLastWriteTimeUtc(archive, DateTime.UtcNow.AddDays(i - 10));
         }
         File.WriteAllText(Path.Combine(dir, "engine.log"), "строка журнала\n");
         LogRotation.Run(dir, limitMb: 1, intervalHours: 0);
